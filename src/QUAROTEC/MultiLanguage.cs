@@ -1,0 +1,115 @@
+using System.Windows.Forms;
+using System.ComponentModel;
+using System;
+using System.Threading;
+using System.Globalization;
+using System.Resources;
+
+namespace QUAROTEC
+{
+    class MultiLanguage
+    {
+        private static string DefaultLanguage = "en-001";
+        public static string getCurrentLanguage()
+        {
+            return (ELLARA.Properties.Settings.Default.DefaultLanguage);
+        }
+        public static void SetDefaultLanguage(string lang)
+        {
+            // The culture is built first, so a name that CultureInfo rejects throws before
+            // anything is stored and the saved setting stays unchanged.
+            Thread.CurrentThread.CurrentUICulture = new CultureInfo(lang);
+            DefaultLanguage = lang;
+            // Persisting the name lets the next start read it back through getCurrentLanguage.
+            ELLARA.Properties.Settings.Default.DefaultLanguage = lang;
+            ELLARA.Properties.Settings.Default.Save();
+        }
+
+        /// <summary>
+        /// Resources are looked up by formType, so it must be the form's own designer type for the
+        /// per-control keys to match.
+        /// </summary>
+        public static void LoadLanguage(Form form, Type formType)
+        {
+            if (form != null)
+            {
+                ComponentResourceManager resources = new ComponentResourceManager(formType);
+
+                // "$this" is the designer's resource key for the form itself; child controls are
+                // keyed by their Name.
+                resources.ApplyResources(form, "$this");
+                Loading(form, resources);
+            }
+        }
+
+        static void Loading(Control control, ComponentResourceManager resources)
+        {
+            // Strip items live in Items rather than Controls, so the Controls loop below never
+            // reaches them.
+            if (control is MenuStrip)
+            {
+                resources.ApplyResources(control, control.Name);
+                MenuStrip ms = (MenuStrip)control;
+                {
+                    if (ms.Items.Count > 0)
+                    {
+                        foreach (ToolStripMenuItem item in ms.Items)
+                        {
+                            Loading(item, resources);
+                        }
+                    }
+                }
+            }
+            if (control is StatusStrip)
+            {
+                resources.ApplyResources(control, control.Name);
+                foreach (ToolStripItem item in ((StatusStrip)control).Items)
+                {
+                    resources.ApplyResources(item, item.Name);
+                }
+            }
+            if (control is DataGridView)
+            {
+                resources.ApplyResources(control, control.Name);
+                DataGridViewColumnCollection collection = ((DataGridView)control).Columns;
+                // DataGridViewElementStates.None adds no state filter, so every column is counted,
+                // hidden ones included.
+                for (int i = 0; i < collection.GetColumnCount(DataGridViewElementStates.None); i++)
+                {
+                    resources.ApplyResources(collection[i], collection[i].Name);
+                }
+            }
+
+            // Each child is applied here and then recursed into, so nested containers are reached
+            // at any depth.
+            foreach (Control child in control.Controls)
+            {
+                resources.ApplyResources(child, child.Name);
+                Loading(child, resources);
+            }
+        }
+
+        /// <summary>
+        /// Walks DropDownItems recursively, so submenus at every level are re-localized.
+        /// </summary>
+        static void Loading(ToolStripMenuItem item, ComponentResourceManager resources)
+        {
+            if (item != null)
+            {
+                resources.ApplyResources(item, item.Name);
+
+                ToolStripMenuItem tsmi = item;
+                {
+                    if (tsmi.DropDownItems.Count > 0)
+                    {
+                        foreach (ToolStripMenuItem subItem in tsmi.DropDownItems)
+                        {
+                            Loading(subItem, resources);
+                        }
+                    }
+                }
+            }
+
+        }
+    }
+}
