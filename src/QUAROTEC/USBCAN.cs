@@ -27,6 +27,92 @@ namespace QUAROTEC
        }
     }
     /// <summary>
+    /// One CAN frame as the adapter's library lays it out (24 bytes).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct VCI_CAN_OBJ
+    {
+        public uint ID;
+        public uint TimeStamp;
+        public byte TimeFlag;
+        public byte SendType;
+        public byte RemoteFlag;
+        public byte ExternFlag;
+        public byte DataLen;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
+        public byte[] Data;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
+        public byte[] Reserved;
+    }
+
+    /// <summary>
+    /// Acceptance filter and bit timing for VCI_InitCAN.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct VCI_INIT_CONFIG
+    {
+        public uint AccCode;
+        public uint AccMask;
+        public uint Reserved;
+        public byte Filter;
+        public byte Timing0;
+        public byte Timing1;
+        public byte Mode;
+    }
+
+    /// <summary>
+    /// What one pack reports on the bus, as can_data_deal decodes it.
+    /// </summary>
+    public struct CAN_INFO
+    {
+        public UInt16 Charge_Voltage;
+        public Int16 Max_Charge_Current;
+        public Int16 Max_Discharge_Current;
+        public UInt16 Discharge_Voltage;
+        public UInt16 RSOC;
+        public UInt16 SOH;
+        public UInt16 HSOC;
+        public UInt16 Sum_Voltage;
+        public Int16 Current;
+        public Int16 Temp;
+        public byte alarm1, alarm2, alarm3, alarm4;
+        public byte warning1, warning2, warning3, warning4;
+        public string name1;
+        public UInt16 model;
+        public UInt16 version;
+        public string name2;
+    }
+
+    /// <summary>
+    /// The USB-CAN adapter's library (ControlCAN). Each call returns 1 when done and 0 when it
+    /// failed; VCI_GetReceiveNum and VCI_Receive return a frame count.
+    /// </summary>
+    public static class Device
+    {
+        public const uint VCI_USBCAN1 = 3;
+        public const uint VCI_USBCAN2 = 4;
+        public const uint VCI_USBCAN_E_U = 20;
+        public const uint VCI_USBCAN_2E_U = 21;
+
+        [DllImport("ControlCAN.dll")]
+        public static extern uint VCI_OpenDevice(uint DeviceType, uint DeviceInd, uint Reserved);
+        [DllImport("ControlCAN.dll")]
+        public static extern uint VCI_CloseDevice(uint DeviceType, uint DeviceInd);
+        [DllImport("ControlCAN.dll")]
+        public static extern uint VCI_InitCAN(uint DeviceType, uint DeviceInd, uint CANInd, ref VCI_INIT_CONFIG pInitConfig);
+        [DllImport("ControlCAN.dll")]
+        public static extern uint VCI_StartCAN(uint DeviceType, uint DeviceInd, uint CANInd);
+        [DllImport("ControlCAN.dll")]
+        public static extern uint VCI_ResetCAN(uint DeviceType, uint DeviceInd, uint CANInd);
+        [DllImport("ControlCAN.dll")]
+        public static extern uint VCI_GetReceiveNum(uint DeviceType, uint DeviceInd, uint CANInd);
+        [DllImport("ControlCAN.dll")]
+        public static extern uint VCI_Receive(uint DeviceType, uint DeviceInd, uint CANInd, IntPtr pReceive, uint Len, int WaitTime);
+        [DllImport("ControlCAN.dll")]
+        public static extern uint VCI_Transmit(uint DeviceType, uint DeviceInd, uint CANInd, VCI_CAN_OBJ[] pSend, uint Len);
+    }
+
+    /// <summary>
     /// Drives the USB CAN adapter: opening and closing it, polling received frames into CAN_BMS,
     /// sending the periodic request, and filling the grid.
     /// </summary>

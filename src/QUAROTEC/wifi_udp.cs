@@ -8,6 +8,16 @@ using System.Resources;
 
 namespace QUAROTEC
 {
+    /// <summary>
+    /// A board found by the search: the name, IP address and serial of its reply.
+    /// </summary>
+    public struct EQU_INFO
+    {
+        public string equ_name;
+        public string equ_ip;
+        public string equ_sn;
+    }
+
     public class wifi_udp
     {
         public const int Service_Port = 8888;

@@ -859,7 +859,7 @@ namespace ELLARA.Properties {
         
         public static string Port_Status_en_001 {
             get {
-                return ResourceManager.GetString("Port_Status_en_001", resourceCulture);
+                return ResourceManager.GetString("Port_Status_en-001", resourceCulture);
             }
         }
         
@@ -1357,7 +1357,7 @@ namespace ELLARA.Properties {
         
         public static string Type_zh_CN {
             get {
-                return ResourceManager.GetString("Type-zh-CN", resourceCulture);
+                return ResourceManager.GetString("Type_zh-CN", resourceCulture);
             }
         }
         
