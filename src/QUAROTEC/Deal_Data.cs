@@ -724,7 +724,7 @@ namespace QUAROTEC
             UInt16 cal_crc;
             crcl = (ushort)((rx_buf[rx_len - 1] & 0xff) << 8 & 0xff00 | rx_buf[rx_len - 2]);
 
-            cal_crc = (ushort)(usbuart.cal_crc16(rx_buf, (byte)(rx_len - 2)) & 0xffff);
+            cal_crc = (ushort)(usbuart.cal_crc16(rx_buf, rx_len - 2) & 0xffff);
 
             if (crcl == cal_crc)
             {

@@ -232,6 +232,7 @@ namespace QUAROTEC
                 fm.btn_samp.Enabled = false;
                 fm.btn_setcap.Enabled = false;
                 fm.btn_setsn.Enabled = false;
+                fm.btn_set_rcap.Enabled = false;
                 fm.btn_setname.Enabled = false;
                 fm.btn_readsys.Enabled = false;
                 fm.btn_volt.Enabled = false;
@@ -334,9 +335,8 @@ namespace QUAROTEC
             get_crc = (ushort)((get_crc << 8) & 0xff00);
             get_crc |= rx_buf[rx_len-2];
 
-            // The CRC covers everything before the two trailer bytes. The length is cast to byte,
-            // so for frames longer than 257 bytes the count passed is the length modulo 256.
-            if ((usbuart.cal_crc16(rx_buf, (byte)(rx_len - 2)) & 0xffff) == get_crc)
+            // The CRC covers everything before the two trailer bytes.
+            if ((usbuart.cal_crc16(rx_buf, rx_len - 2) & 0xffff) == get_crc)
             {
                 int j;
                 string dev_name, dev_ip,dev_sn;
@@ -794,13 +794,13 @@ namespace QUAROTEC
                     }
                     break;
                 case udp_set_remain_cap:
-                    if (fm.btn_set_rcap.Text == "")
+                    if (fm.set_cap.Text == "")
                     {
                         MessageBox.Show(rmResource.GetString("Please_enter_the_capacity_value_" + MultiLanguage.getCurrentLanguage()));
                         break;
                     }
                     temp2 = Convert.ToInt32(fm.set_cap.Text);
-                    if (temp2 > 100 || temp2 < 500000)
+                    if (temp2 > 100 && temp2 < 500000)
                     {
                         pro_txd[pro_txd_num++] = 0x00;
                         pro_txd[pro_txd_num++] = 0x1d;
