@@ -496,9 +496,9 @@ namespace QUAROTEC
             res = Device.VCI_Receive(m_devtype, m_devind, m_canind, pt, max_frame, 100);//调用接收函数
             for (i = 0; i < res; i++)
             {
-                // The pointer arithmetic goes through UInt32, so it relies on the process being
-                // 32-bit.
-                VCI_CAN_OBJ obj = (VCI_CAN_OBJ)System.Runtime.InteropServices.Marshal.PtrToStructure((IntPtr)((UInt32)pt + i * Marshal.SizeOf(typeof(VCI_CAN_OBJ))), typeof(VCI_CAN_OBJ));//将pt指针转换成结构体类
+                // The pointer arithmetic goes through Int64, so it holds for 32-bit and 64-bit
+                // processes alike.
+                VCI_CAN_OBJ obj = (VCI_CAN_OBJ)System.Runtime.InteropServices.Marshal.PtrToStructure((IntPtr)((Int64)pt + i * Marshal.SizeOf(typeof(VCI_CAN_OBJ))), typeof(VCI_CAN_OBJ));//将pt指针转换成结构体类
 
                 can_data_deal(obj.ID, obj.Data, obj.DataLen);
             }
