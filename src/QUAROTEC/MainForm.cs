@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Net;
@@ -35,16 +36,6 @@ namespace QUAROTEC
         public static int samp_count = 0;
         public static int samp_timout = 0;
 
-        // Column 0 of the grid: rows 0..15 hold the cells and 16..19 the temperatures of a sampled
-        // board, and rows 0..21 the values of the packs that the CAN monitor shows.
-        static readonly string[] grid_rows = {
-            "Cell 1 | Charge voltage", "Cell 2 | Max charge current", "Cell 3 | Max discharge current",
-            "Cell 4 | Discharge voltage", "Cell 5 | SOC", "Cell 6 | SOH", "Cell 7 | Full charge",
-            "Cell 8 | Sum voltage", "Cell 9 | Current", "Cell 10 | Temperature", "Cell 11 | Alarm 1",
-            "Cell 12 | Alarm 2", "Cell 13 | Alarm 3", "Cell 14 | Alarm 4", "Cell 15 | Warning 1",
-            "Cell 16 | Warning 2", "Temp 1 | Warning 3", "Temp 2 | Warning 4", "Temp 3 | Name",
-            "Temp 4 | Model", "Version", "Manufacturer" };
-
         public MainForm()
         {
             // The neutral resources are English; another saved language is applied before the
@@ -54,10 +45,7 @@ namespace QUAROTEC
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo(MultiLanguage.getCurrentLanguage());
             }
             InitializeComponent();
-            foreach (string row in grid_rows)
-            {
-                dataGridView.Rows.Add(row);
-            }
+            dataGridView.Rows.Add(22);
             cbb_uart_port.Items.AddRange(System.IO.Ports.SerialPort.GetPortNames());
             cbb_uart_baud.SelectedIndex = cbb_uart_baud.Items.Count - 1;
         }
@@ -98,11 +86,18 @@ namespace QUAROTEC
         }
 
         /// <summary>
-        /// Texts that the resources of the form do not hold: the device list's headers and the
-        /// limiter choices, in the current language.
+        /// Texts that LoadLanguage does not reach, in the current language: the device list's
+        /// headers, the limiter choices and column 0 of the grid, whose rows 0..15 hold the cells
+        /// and 16..19 the temperatures of a sampled board, and rows 0..21 the values of the packs
+        /// that the CAN monitor shows.
         /// </summary>
         void load_list_text()
         {
+            ComponentResourceManager resources = new ComponentResourceManager(typeof(MainForm));
+            for (int i = 0; i < dataGridView.Rows.Count; i++)
+            {
+                dataGridView.Rows[i].Cells[0].Value = resources.GetString("grid_row" + i);
+            }
             wifi_list.Columns[0].Text = rmResource.GetString("No_" + MultiLanguage.getCurrentLanguage());
             wifi_list.Columns[1].Text = rmResource.GetString("Type_" + MultiLanguage.getCurrentLanguage());
             wifi_list.Columns[2].Text = rmResource.GetString("Device_Address_" + MultiLanguage.getCurrentLanguage());

@@ -72,9 +72,9 @@ namespace QUAROTEC
             {
                 resources.ApplyResources(control, control.Name);
                 DataGridViewColumnCollection collection = ((DataGridView)control).Columns;
-                // DataGridViewElementStates.None adds no state filter, so every column is counted,
-                // hidden ones included.
-                for (int i = 0; i < collection.GetColumnCount(DataGridViewElementStates.None); i++)
+                // Count covers every column, hidden ones included (Mono's
+                // GetColumnCount(DataGridViewElementStates.None) counts none).
+                for (int i = 0; i < collection.Count; i++)
                 {
                     resources.ApplyResources(collection[i], collection[i].Name);
                 }
