@@ -35,7 +35,7 @@ unshare -n sh -c '
 rc=${PIPESTATUS[0]}
 set -e
 rm -rf "$home"
-summary=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' "$log" | tail -n 1)
+summary=$(grep -a -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' "$log" | tail -n 1)
 rm -f "$log"
 if [ -z "$summary" ]; then
     echo "0 passed, 1 failed"

@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using QUAROTEC;
+using Xunit;
+
+namespace ELLARA.Tests
+{
+    public class UpgradeTests
+    {
+        public UpgradeTests()
+        {
+            Kit.Reset();
+            Kit.Target();
+        }
+
+        /// <summary>Image byte i, so that a frame taken from the wrong place shows.</summary>
+        static byte[] Image(int start, int count)
+        {
+            return Enumerable.Range(start, count).Select(i => (byte)(i % 251)).ToArray();
+        }
+
+        /// <summary>An Intel HEX file: an address record, 16-byte data records from 0x1000, the end record.</summary>
+        static string[] Hex(int records)
+        {
+            var lines = new List<string> { ":020000040000FA" };
+            for (int r = 0; r < records; r++)
+            {
+                byte[] rec = new byte[] { 16 }.Concat(Kit.Be(0x1000 + 16 * r, 2)).Concat(new byte[] { 0 }).Concat(Image(16 * r, 16)).ToArray();
+                lines.Add(":" + string.Concat(rec.Select(b => b.ToString("X2"))) + ((byte)-rec.Sum(b => (int)b)).ToString("X2"));
+            }
+            lines.Add(":00000001FF");
+            return lines.ToArray();
+        }
+
+        static byte[] Sent()
+        {
+            return Upgrade.hex_buf.Take((int)Upgrade.hex_num).ToArray();
+        }
+
+        /// <summary>A reply from the board, as udp_server_deal hands it on.</summary>
+        static void Reply(MainForm fm, params byte[] payload)
+        {
+            wifi_udp.Wifi_Data_Process(fm, payload.Length, payload);
+        }
+
+        /// <summary>Clicks Upgrade with hex_lines loaded, as open_hex leaves it, and answers Yes.</summary>
+        static void Start(MainForm fm, int records)
+        {
+            Upgrade.hex_lines = Hex(records);
+            fm.btn_updata.Enabled = true;
+            Kit.Answering(() => Kit.Press(fm.btn_updata), DialogResult.Yes);
+        }
+
+        [Fact]
+        public void Write_to_flash_sends_64_records_a_frame_then_the_end_frame()
+        {
+            using (MainForm fm = Kit.Window())
+            {
+                Upgrade.hex_lines = Hex(70);
+                // As Start_Updata sets them.
+                Upgrade.now_lines = 1;
+                Upgrade.all_lines = Upgrade.hex_lines.Length;
+
+                Upgrade.Write_To_Flash(fm);
+                Assert.Equal(new byte[] { 0x00, 0x63, 0, 0, 0x10, 0x00, 0x04, 0x00 }.Concat(Image(0, 1024)), Sent());
+                Upgrade.Write_To_Flash(fm);
+                Assert.Equal(new byte[] { 0x00, 0x63, 0, 0, 0x14, 0x00, 0x00, 0x60 }.Concat(Image(1024, 96)), Sent());
+                Upgrade.Write_To_Flash(fm);
+                Assert.Equal(Kit.WithCrc(new byte[] { 0x00, 0x65, 0, 0 }), Sent());
+                Assert.Equal("100%", fm.lab_bfb.Text);
+            }
+        }
+
+        [Fact]
+        public void Upgrade_steps_from_enter_OTA_to_idle_and_ignores_an_ack_for_another_address()
+        {
+            using (var board = new Board())
+            using (MainForm fm = Kit.Window())
+            {
+                Start(fm, 3);
+                Assert.Equal(Kit.Text("Restart_the_device_for_program_upgrade"), Kit.Boxes.Single());
+                Assert.False(fm.open_hex.Enabled || fm.btn_updata.Enabled);
+
+                // Each tick sends the state's request; each reply moves the state on.
+                wifi_udp.UDP_OTA_Task(fm);
+                Reply(fm, 0x00, 0x60, 0, 0);
+                Assert.Equal(0x60, wifi_udp.udp_ota_state);
+                Reply(fm, 0x00, 0x61, 0, 0);
+                Assert.Equal(0x61, wifi_udp.udp_ota_state);
+                wifi_udp.UDP_OTA_Task(fm);
+                Reply(fm, 0x00, 0x62, 0, 0);
+                Assert.Equal(0x62, wifi_udp.udp_ota_state);
+                wifi_udp.UDP_OTA_Task(fm);
+                Assert.Equal(0x63, wifi_udp.udp_ota_state);
+
+                // An ack for 0x2000 sends nothing; the ack for 0x1000 sends the end frame.
+                Reply(fm, 0x00, 0x63, 0, 0, 0x20, 0x00);
+                Assert.True(Kit.Pump(() => board.Got.Count >= 3));
+                Kit.Pump(() => false, 0.2);
+                Assert.Equal(new[] { 0x60, 0x62, 0x63 }, board.Codes);
+
+                Reply(fm, 0x00, 0x63, 0, 0, 0x10, 0x00);
+                Assert.True(Kit.Pump(() => board.Got.Count == 4));
+                Assert.Equal(0x65, board.Codes.Last());
+                Reply(fm, 0x00, 0x65, 0, 0);
+                Assert.Equal(0x65, wifi_udp.udp_ota_state);
+                Reply(fm, 0x00, 0x66, 0, 0);
+                Assert.Equal(0, wifi_udp.udp_ota_state);
+                Assert.False(wifi_udp.udp_ota_start);
+                Assert.True(fm.open_hex.Enabled && fm.btn_updata.Enabled);
+                Assert.Contains(Kit.Text("upgrade_completed"), fm.text_updata.Text);
+            }
+        }
+
+        [Fact]
+        public void Upgrade_gives_up_on_a_write_failure_and_after_30_ticks_without_an_answer()
+        {
+            using (MainForm fm = Kit.Window())
+            {
+                Start(fm, 3);
+                Reply(fm, 0x00, 0x61, 0, 0);
+                wifi_udp.UDP_OTA_Task(fm);
+                Reply(fm, 0x00, 0x62, 0, 0);
+                wifi_udp.UDP_OTA_Task(fm);
+                Reply(fm, 0x00, 0x64, 0, 0);
+                Assert.Contains(Kit.Text("failed_to_import_new_program"), fm.text_updata.Text);
+                Assert.False(wifi_udp.udp_ota_start);
+                Assert.True(fm.open_hex.Enabled && fm.btn_updata.Enabled);
+
+                Start(fm, 3);
+                for (int tick = 1; tick <= 30; tick++)
+                    wifi_udp.UDP_OTA_Task(fm);
+                Assert.True(wifi_udp.udp_ota_start);
+                wifi_udp.UDP_OTA_Task(fm);
+                Assert.False(wifi_udp.udp_ota_start);
+                Assert.Contains(Kit.Text("Communication_timeout"), fm.text_updata.Text);
+                Assert.True(fm.open_hex.Enabled && fm.btn_updata.Enabled);
+            }
+        }
+    }
+}
