@@ -16,9 +16,17 @@ namespace QUAROTEC
         }
         public static void SetDefaultLanguage(string lang)
         {
-            // The culture is built first, so a name that CultureInfo rejects throws before
-            // anything is stored and the saved setting stays unchanged.
-            Thread.CurrentThread.CurrentUICulture = new CultureInfo(lang);
+            // The culture is built first. Where the runtime has no culture of that name (Mono has
+            // no en-001), the UI culture is the name's language part, whose neutral resources hold
+            // the same texts; the name itself is stored, so every key + lang lookup still matches.
+            try
+            {
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo(lang);
+            }
+            catch (CultureNotFoundException)
+            {
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo(lang.Split('-')[0]);
+            }
             DefaultLanguage = lang;
             // Persisting the name lets the next start read it back through getCurrentLanguage.
             ELLARA.Properties.Settings.Default.DefaultLanguage = lang;

@@ -1,5 +1,3 @@
-using System.Globalization;
-using System.Threading;
 using QUAROTEC;
 using Xunit;
 
@@ -7,26 +5,24 @@ namespace ELLARA.Tests
 {
     public class LanguageTests
     {
+        static string[] Texts(MainForm fm)
+        {
+            return new[] { fm.btn_search.Text, fm.tab_monitor.Text, fm.col_item.HeaderText, fm.StripStatus2.Text,
+                fm.menu_language.Text, fm.col_no.Text, fm.box_xlmk.Items[0].ToString() };
+        }
+
         [Fact]
-        public void Chinese_turns_the_window_texts_Chinese()
+        public void Chinese_then_English_turns_the_window_texts_each_way()
         {
             using (MainForm fm = Kit.Window())
             {
-                try
-                {
-                    fm.menu_chinese.PerformClick();
+                fm.menu_chinese.PerformClick();
+                Assert.Equal("zh-CN", MultiLanguage.getCurrentLanguage());
+                Assert.Equal(new[] { "搜索设备", "监控", "项目", "通信状态：", "语言", "序号", "关闭限流" }, Texts(fm));
 
-                    Assert.Equal("zh-CN", MultiLanguage.getCurrentLanguage());
-                    Assert.Equal(new[] { "搜索设备", "监控", "项目", "通信状态：", "语言", "序号" },
-                        new[] { fm.btn_search.Text, fm.tab_monitor.Text, fm.col_item.HeaderText, fm.StripStatus2.Text,
-                            fm.menu_language.Text, fm.col_no.Text });
-                }
-                finally
-                {
-                    Properties.Settings.Default.DefaultLanguage = "en-001";
-                    Properties.Settings.Default.Save();
-                    Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;
-                }
+                fm.menu_english.PerformClick();
+                Assert.Equal("en-001", MultiLanguage.getCurrentLanguage());
+                Assert.Equal(new[] { "Search", "Monitor", "Item", "Communication status: ", "Language", "No.", "Limiter off" }, Texts(fm));
             }
         }
     }
