@@ -27,7 +27,7 @@ unshare -n sh -c '
     xvfb=$!
     sleep 1
     DISPLAY=:91 HOME="$HOME_DIR" LD_LIBRARY_PATH="$REPO/stubs/ControlCAN" \
-        CONTROLCAN_FRAMES="$REPO/stubs/ControlCAN/frames.txt" \
+        CONTROLCAN_FRAMES="$REPO/stubs/ControlCAN/frames.txt" LD_PRELOAD="$REPO/stubs/modemlines/libmodemlines.so" \
         mono "$RUNNER" "$REPO/tests/ELLARA.Tests/bin/Release/net48/ELLARA.Tests.dll" -noshadow
     rc=$?
     kill $xvfb

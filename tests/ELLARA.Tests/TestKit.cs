@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -58,6 +59,35 @@ namespace ELLARA.Tests
             fm.Show();
             Application.DoEvents();
             return fm;
+        }
+
+        /// <summary>Search, the board's row, Connect (which starts sampling), and unless sample, Stop sample before any tick.</summary>
+        public static void Connect(MainForm fm, bool sample)
+        {
+            Press(fm.btn_search);
+            Assert.True(Pump(() => fm.btn_search.Enabled && fm.wifi_list.Items.Count > 0));
+            fm.wifi_list.Items[0].Selected = true;
+            Press(fm.btn_select);
+            if (!sample)
+                Press(fm.btn_samp);
+        }
+
+        /// <summary>Save_Monitor_Data's folder and file: under Linux each backslashed path is one name beside StartupPath.</summary>
+        public static string[] SaveData()
+        {
+            return Directory.GetFileSystemEntries(Path.GetDirectoryName(Application.StartupPath),
+                Path.GetFileName(Application.StartupPath) + "\\SaveData*");
+        }
+
+        public static void DeleteSaveData()
+        {
+            foreach (string path in SaveData())
+            {
+                if (Directory.Exists(path))
+                    Directory.Delete(path, true);
+                else
+                    File.Delete(path);
+            }
         }
 
         /// <summary>Clicks a button as the user does: it must be unlocked, then its Click handler runs.</summary>
@@ -228,6 +258,62 @@ namespace ELLARA.Tests
         public void Dispose()
         {
             udp.Close();
+        }
+    }
+
+    /// <summary>
+    /// stubs/BmsBoard with stubs/BmsBoard/battery.txt as start.sh runs it (built by test.sh), keeping
+    /// its image in ImagePath; with serial, socat joins its serial line to HostPort, the pty that the
+    /// window opens (the runner has stubs/modemlines preloaded).
+    /// </summary>
+    sealed class StubBoard : IDisposable
+    {
+        static readonly string Repo = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(StubBoard).Assembly.Location), "../../../../.."));
+        readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        readonly List<Process> started = new List<Process>();
+
+        public StubBoard(bool serial, params string[] options)
+        {
+            Directory.CreateDirectory(dir);
+            var args = new List<string> { Repo + "/stubs/BmsBoard/bin/Release/net48/BmsBoard.exe", Repo + "/stubs/BmsBoard/battery.txt", "--image", ImagePath };
+            if (serial)
+            {
+                Start("socat", "pty,raw,echo=0,link=" + dir + "/ttyBoard pty,raw,echo=0,link=" + HostPort);
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(HostPort), 5000));
+                args.AddRange(new[] { "--serial", dir + "/ttyBoard" });
+            }
+            Process board = Start("mono", string.Join(" ", args.Concat(options)));
+            bool listening = false;
+            board.OutputDataReceived += (s, e) => listening |= e.Data != null && e.Data.StartsWith("listening");
+            board.BeginOutputReadLine();
+            Assert.True(SpinWait.SpinUntil(() => listening, 10000));
+        }
+
+        public string HostPort
+        {
+            get { return dir + "/ttyHost"; }
+        }
+
+        public string ImagePath
+        {
+            get { return dir + "/image.bin"; }
+        }
+
+        Process Start(string file, string args)
+        {
+            Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            started.Add(p);
+            return p;
+        }
+
+        public void Dispose()
+        {
+            foreach (Process p in started.Where(p => !p.HasExited))
+            {
+                p.Kill();
+                p.WaitForExit();
+            }
+            Directory.Delete(dir, true);
         }
     }
 }

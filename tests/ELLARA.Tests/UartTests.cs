@@ -24,21 +24,41 @@ namespace ELLARA.Tests
         }
 
         [Fact]
-        public void A_status_frame_read_from_the_port_shows_its_values()
+        public void The_serial_port_samples_reads_the_info_and_closes_and_a_missing_port_is_told()
         {
-            using (MainForm fm = Kit.Window())
+            Kit.DeleteSaveData();
+            try
             {
-                // 32 cells, 4 temperatures and 128 extra bytes: 262 bytes.
-                Read(fm, Frame(0x05, Kit.Status(32, 4, 128)));
+                using (var board = new StubBoard(true))
+                using (MainForm fm = Kit.Window())
+                {
+                    fm.cbb_uart_port.Text = board.HostPort + ".none";
+                    Kit.Answering(() => Kit.Press(fm.btn_uart_open));
+                    Assert.StartsWith(Kit.Text("Serial_port_open_failed"), Kit.Boxes.Single());
 
-                Assert.Equal(Kit.Text("Communication_Status", "normal"), fm.StripStatus2.Text);
-                Assert.Equal(new[] { "-5200", "52.83", "98000", "63700", "65", "3331", "32", "28", "0201", "0020", "0013" },
-                    new[] { fm.CCurrent.Text, fm.SumV.Text, fm.CCapacity.Text, fm.RemainCapacity.Text, fm.RTSOC.Text, fm.MAXV.Text,
-                        fm.MAXNo.Text, fm.max_temp.Text, fm.alarm_byte.Text, fm.prt_byte.Text, fm.state_byte.Text });
-                Assert.Equal("3300", fm.dataGridView.Rows[0].Cells[1].Value);
-                Assert.Equal("28", fm.dataGridView.Rows[19].Cells[1].Value);
-                Assert.Equal(Kit.Text("discharging"), fm.lab_STATE.Text);
-                Assert.Equal(new[] { Color.Yellow, Color.Lime, Color.Red }, new[] { fm.UVA.BackColor, fm.OVA.BackColor, fm.DLTP.BackColor });
+                    fm.cbb_uart_port.Text = board.HostPort;
+                    Kit.Press(fm.btn_uart_open);
+                    Kit.Press(fm.btn_samp);
+                    Assert.True(Kit.Pump(() => fm.CCurrent.Text != ""));
+                    Kit.Press(fm.btn_readsys);
+                    Assert.True(Kit.Pump(() => Kit.Boxes.Count == 2));
+
+                    Assert.Equal(Kit.Text("Read_information", "successful"), Kit.Boxes[1]);
+                    Assert.Equal(new[] { "-5200", "52.83", "98000", "63700", "65", "3322", "14", "27", "0201", "0020", "0013", "102030405" },
+                        new[] { fm.CCurrent.Text, fm.SumV.Text, fm.CCapacity.Text, fm.RemainCapacity.Text, fm.RTSOC.Text, fm.MAXV.Text,
+                            fm.MAXNo.Text, fm.max_temp.Text, fm.alarm_byte.Text, fm.prt_byte.Text, fm.state_byte.Text, fm.soft_ver.Text });
+                    Assert.Equal(Kit.Text("discharging"), fm.lab_STATE.Text);
+                    Assert.Equal(new object[] { "3301", "3300", "25" },
+                        new[] { fm.dataGridView.Rows[0].Cells[1].Value, fm.dataGridView.Rows[15].Cells[1].Value, fm.dataGridView.Rows[16].Cells[1].Value });
+                    Assert.Equal(new[] { Color.Yellow, Color.Lime, Color.Red }, new[] { fm.UVA.BackColor, fm.OVA.BackColor, fm.DLTP.BackColor });
+
+                    Kit.Press(fm.btn_uart_open);
+                    Assert.Equal(Kit.Text("Port_Status", "Already_close"), fm.StripStatus2.Text);
+                }
+            }
+            finally
+            {
+                Kit.DeleteSaveData();
             }
         }
 

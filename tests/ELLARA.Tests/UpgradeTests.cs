@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using QUAROTEC;
@@ -74,43 +75,44 @@ namespace ELLARA.Tests
         }
 
         [Fact]
-        public void Upgrade_steps_from_enter_OTA_to_idle_and_ignores_an_ack_for_another_address()
+        public void Upgrade_through_the_window_leaves_the_records_data_on_the_board()
+        {
+            using (var board = new StubBoard(false))
+            using (MainForm fm = Kit.Window())
+            {
+                Kit.Connect(fm, false);
+                Start(fm, 150);
+                Assert.Equal(Kit.Text("Restart_the_device_for_program_upgrade"), Kit.Boxes.Single());
+                Assert.False(fm.open_hex.Enabled || fm.btn_updata.Enabled);
+                Assert.True(Kit.Pump(() => fm.btn_updata.Enabled, 20));
+
+                Assert.Contains(Kit.Text("upgrade_completed"), fm.text_updata.Text);
+                Assert.Equal("100%", fm.lab_bfb.Text);
+                Assert.Equal(Image(0, 16 * 150), File.ReadAllBytes(board.ImagePath));
+            }
+        }
+
+        [Fact]
+        public void An_ack_for_another_address_sends_nothing_and_the_right_one_the_next_frame()
         {
             using (var board = new Board())
             using (MainForm fm = Kit.Window())
             {
                 Start(fm, 3);
-                Assert.Equal(Kit.Text("Restart_the_device_for_program_upgrade"), Kit.Boxes.Single());
-                Assert.False(fm.open_hex.Enabled || fm.btn_updata.Enabled);
-
-                // Each tick sends the state's request; each reply moves the state on.
-                wifi_udp.UDP_OTA_Task(fm);
-                Reply(fm, 0x00, 0x60, 0, 0);
-                Assert.Equal(0x60, wifi_udp.udp_ota_state);
                 Reply(fm, 0x00, 0x61, 0, 0);
-                Assert.Equal(0x61, wifi_udp.udp_ota_state);
                 wifi_udp.UDP_OTA_Task(fm);
                 Reply(fm, 0x00, 0x62, 0, 0);
-                Assert.Equal(0x62, wifi_udp.udp_ota_state);
                 wifi_udp.UDP_OTA_Task(fm);
                 Assert.Equal(0x63, wifi_udp.udp_ota_state);
 
-                // An ack for 0x2000 sends nothing; the ack for 0x1000 sends the end frame.
                 Reply(fm, 0x00, 0x63, 0, 0, 0x20, 0x00);
-                Assert.True(Kit.Pump(() => board.Got.Count >= 3));
+                Assert.True(Kit.Pump(() => board.Got.Count >= 2));
                 Kit.Pump(() => false, 0.2);
-                Assert.Equal(new[] { 0x60, 0x62, 0x63 }, board.Codes);
+                Assert.Equal(new[] { 0x62, 0x63 }, board.Codes);
 
                 Reply(fm, 0x00, 0x63, 0, 0, 0x10, 0x00);
-                Assert.True(Kit.Pump(() => board.Got.Count == 4));
+                Assert.True(Kit.Pump(() => board.Got.Count == 3));
                 Assert.Equal(0x65, board.Codes.Last());
-                Reply(fm, 0x00, 0x65, 0, 0);
-                Assert.Equal(0x65, wifi_udp.udp_ota_state);
-                Reply(fm, 0x00, 0x66, 0, 0);
-                Assert.Equal(0, wifi_udp.udp_ota_state);
-                Assert.False(wifi_udp.udp_ota_start);
-                Assert.True(fm.open_hex.Enabled && fm.btn_updata.Enabled);
-                Assert.Contains(Kit.Text("upgrade_completed"), fm.text_updata.Text);
             }
         }
 

@@ -45,38 +45,9 @@ namespace ELLARA.Tests
             return d.ToArray();
         }
 
-        /// <summary>Search, the board's row, Connect (which starts sampling), and unless sample, Stop sample before any tick.</summary>
-        static void Connect(MainForm fm, bool sample)
-        {
-            Kit.Press(fm.btn_search);
-            Assert.True(Kit.Pump(() => fm.btn_search.Enabled && fm.wifi_list.Items.Count > 0));
-            fm.wifi_list.Items[0].Selected = true;
-            Kit.Press(fm.btn_select);
-            if (!sample)
-                Kit.Press(fm.btn_samp);
-        }
-
         static void Deal(MainForm fm, byte[] frame)
         {
             wifi_udp.udp_server_deal(fm, frame.Length, frame);
-        }
-
-        /// <summary>Save_Monitor_Data's folder and file: under Linux each backslashed path is one name beside StartupPath.</summary>
-        static string[] SaveData()
-        {
-            return Directory.GetFileSystemEntries(Path.GetDirectoryName(Application.StartupPath),
-                Path.GetFileName(Application.StartupPath) + "\\SaveData*");
-        }
-
-        static void DeleteSaveData()
-        {
-            foreach (string path in SaveData())
-            {
-                if (Directory.Exists(path))
-                    Directory.Delete(path, true);
-                else
-                    File.Delete(path);
-            }
         }
 
         [Fact]
@@ -100,13 +71,13 @@ namespace ELLARA.Tests
         [Fact]
         public void Connect_samples_shows_the_values_and_saves_a_row_per_sample()
         {
-            DeleteSaveData();
+            Kit.DeleteSaveData();
             try
             {
                 using (var board = new Board(Answer))
                 using (MainForm fm = Kit.Window())
                 {
-                    Connect(fm, true);
+                    Kit.Connect(fm, true);
                     Assert.True(Kit.Pump(() => board.Codes.Count(c => c == 0x05) == 2, 8));
                     Kit.Press(fm.btn_select);
                     Kit.Pump(() => false, 0.5);
@@ -116,13 +87,13 @@ namespace ELLARA.Tests
                     Assert.Empty(Kit.Boxes);
                     Assert.Equal("-5200", fm.CCurrent.Text);
                     Assert.Equal("3315", fm.dataGridView.Rows[15].Cells[1].Value);
-                    string[] rows = File.ReadAllLines(SaveData().Single(File.Exists));
+                    string[] rows = File.ReadAllLines(Kit.SaveData().Single(File.Exists));
                     Assert.Equal(2, rows.Count(r => r.StartsWith("'") && r.Contains(",-5200,98000,")));
                 }
             }
             finally
             {
-                DeleteSaveData();
+                Kit.DeleteSaveData();
             }
         }
 
@@ -132,7 +103,7 @@ namespace ELLARA.Tests
             using (var board = new Board(Answer))
             using (MainForm fm = Kit.Window())
             {
-                Connect(fm, false);
+                Kit.Connect(fm, false);
                 Kit.Press(fm.btn_readsys);
                 Assert.True(Kit.Pump(() => Kit.Boxes.Count > 0));
 
@@ -150,7 +121,7 @@ namespace ELLARA.Tests
             using (var board = new Board(Answer))
             using (MainForm fm = Kit.Window())
             {
-                Connect(fm, false);
+                Kit.Connect(fm, false);
                 Kit.Press(fm.btn_setname);
                 fm.set_cap.Text = "63700";
                 Kit.Press(fm.btn_set_rcap);
@@ -162,12 +133,70 @@ namespace ELLARA.Tests
         }
 
         [Fact]
+        public void Calibration_sends_the_entered_voltage_and_current_and_asks_for_an_empty_voltage()
+        {
+            using (var board = new Board(Answer))
+            using (MainForm fm = Kit.Window())
+            {
+                Kit.Connect(fm, false);
+                Kit.Press(fm.btn_volt);
+                Assert.True(Kit.Pump(() => Kit.Boxes.Count == 1));
+                fm.check_volt.Text = "3300";
+                fm.check_current.Text = "-2000";
+                Kit.Press(fm.btn_volt);
+                Kit.Press(fm.btn_current);
+                Assert.True(Kit.Pump(() => Kit.Boxes.Count == 3));
+
+                // The current goes out as its magnitude.
+                Assert.Equal(new[] {
+                    new byte[] { 0x00, 0x10, 0x00, 0x02, 0x0C, 0xE4 },
+                    new byte[] { 0x00, 0x11, 0x00, 0x04, 0x00, 0x00, 0x07, 0xD0 } }, board.Got.Skip(11));
+                Assert.Equal(new[] { Kit.Text("Please_input_the_voltage_value"), Kit.Text("Voltage_calibration", "successful"),
+                    Kit.Text("Current_calibration", "successful") }, Kit.Boxes);
+            }
+        }
+
+        [Fact]
+        public void Board_parameters_reach_the_board_with_the_chosen_values()
+        {
+            using (var board = new Board(Answer))
+            using (MainForm fm = Kit.Window())
+            {
+                Kit.Connect(fm, false);
+                // Each confirmed setting reads the system info again, which rewrites the limits.
+                fm.tb_single_max_chg_volt.Text = "3650";
+                fm.tb_single_min_dsg_volt.Text = "2899";
+                fm.tb_single_max_chg_current.Text = "45000";
+                fm.tb_single_max_dsg_current.Text = "120050";
+                Kit.Press(fm.btn_set_inv_param);
+                Assert.True(Kit.Pump(() => Kit.Boxes.Count == 1));
+                fm.box_xlmk.SelectedIndex = 1;
+                fm.cbb_bms_addr.SelectedIndex = 3;
+                fm.cbb_inv_type.SelectedIndex = 5;
+                fm.cbb_display_type.SelectedIndex = 2;
+                fm.cbb_inv_485_type.SelectedIndex = 7;
+                foreach (Button button in new[] { fm.btn_xlmk, fm.btn_set_bms_addr, fm.btn_set_inv_type, fm.btn_set_display_type, fm.btn_set_inv_485_type })
+                    Kit.Press(button);
+                Assert.True(Kit.Pump(() => Kit.Boxes.Count == 6, 15));
+
+                Assert.Equal(new[] {
+                    new byte[] { 0x00, 0x1F, 0x00, 0x08, 0, 36, 0, 28, 0x01, 0xC2, 0x04, 0xB0 },
+                    new byte[] { 0x00, 0x15, 0x00, 0x01, 0xAA },
+                    new byte[] { 0x00, 0x18, 0x00, 0x01, 3 },
+                    new byte[] { 0x00, 0x16, 0x00, 0x01, 5 },
+                    new byte[] { 0x00, 0x1C, 0x00, 0x01, 2 },
+                    new byte[] { 0x00, 0x1E, 0x00, 0x01, 7 } }, board.Got.Skip(11).Where(p => p[1] != 0x17));
+                Assert.Equal(Kit.Text("Set_limiter", "successful"), Kit.Boxes[1]);
+            }
+        }
+
+        [Fact]
         public void Pwm_and_gimbal_values_reach_the_board()
         {
             using (var board = new Board(Answer))
             using (MainForm fm = Kit.Window())
             {
-                Connect(fm, false);
+                Kit.Connect(fm, false);
                 fm.motor_pwm.Text = "1200";
                 fm.teer_pwm.Text = "-200";
                 fm.edt_dj1.Text = "90";
@@ -193,7 +222,7 @@ namespace ELLARA.Tests
             using (MainForm fm = Kit.Window())
             {
                 using (new Board(Answer))
-                    Connect(fm, false);
+                    Kit.Connect(fm, false);
                 Kit.Press(fm.btn_readsys);
                 Assert.True(Kit.Pump(() => fm.StripStatus2.Text == Kit.Text("Communication_Status", "Communication_timeout")));
                 Assert.Equal(MainForm.com_timout, MainForm.timout_count);
