@@ -272,7 +272,7 @@ namespace ELLARA.Tests
         readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         readonly List<Process> started = new List<Process>();
 
-        public StubBoard(bool serial, params string[] options)
+        public StubBoard(bool serial)
         {
             Directory.CreateDirectory(dir);
             var args = new List<string> { Repo + "/stubs/BmsBoard/bin/Release/net48/BmsBoard.exe", Repo + "/stubs/BmsBoard/battery.txt", "--image", ImagePath };
@@ -282,7 +282,7 @@ namespace ELLARA.Tests
                 Assert.True(SpinWait.SpinUntil(() => File.Exists(HostPort), 5000));
                 args.AddRange(new[] { "--serial", dir + "/ttyBoard" });
             }
-            Process board = Start("mono", string.Join(" ", args.Concat(options)));
+            Process board = Start("mono", string.Join(" ", args));
             bool listening = false;
             board.OutputDataReceived += (s, e) => listening |= e.Data != null && e.Data.StartsWith("listening");
             board.BeginOutputReadLine();
