@@ -54,6 +54,16 @@ namespace ELLARA.Tests
             Kit.Answering(() => Kit.Press(fm.btn_updata), DialogResult.Yes);
         }
 
+        /// <summary>Start with 3 records, then the board enters OTA mode and erases, and the first data frame goes out.</summary>
+        static void StartWriting(MainForm fm)
+        {
+            Start(fm, 3);
+            Reply(fm, 0x00, 0x61, 0, 0);
+            wifi_udp.UDP_OTA_Task(fm);
+            Reply(fm, 0x00, 0x62, 0, 0);
+            wifi_udp.UDP_OTA_Task(fm);
+        }
+
         [Fact]
         public void Write_to_flash_sends_64_records_a_frame_then_the_end_frame()
         {
@@ -98,11 +108,7 @@ namespace ELLARA.Tests
             using (var board = new Board())
             using (MainForm fm = Kit.Window())
             {
-                Start(fm, 3);
-                Reply(fm, 0x00, 0x61, 0, 0);
-                wifi_udp.UDP_OTA_Task(fm);
-                Reply(fm, 0x00, 0x62, 0, 0);
-                wifi_udp.UDP_OTA_Task(fm);
+                StartWriting(fm);
                 Assert.Equal(0x63, wifi_udp.udp_ota_state);
 
                 Reply(fm, 0x00, 0x63, 0, 0, 0x20, 0x00);
@@ -121,11 +127,7 @@ namespace ELLARA.Tests
         {
             using (MainForm fm = Kit.Window())
             {
-                Start(fm, 3);
-                Reply(fm, 0x00, 0x61, 0, 0);
-                wifi_udp.UDP_OTA_Task(fm);
-                Reply(fm, 0x00, 0x62, 0, 0);
-                wifi_udp.UDP_OTA_Task(fm);
+                StartWriting(fm);
                 Reply(fm, 0x00, 0x64, 0, 0);
                 Assert.Contains(Kit.Text("failed_to_import_new_program"), fm.text_updata.Text);
                 Assert.False(wifi_udp.udp_ota_start);
