@@ -8,12 +8,17 @@ using Xunit;
 
 namespace ELLARA.Tests
 {
-    public class UpgradeTests
+    public class UpgradeTests : IDisposable
     {
         public UpgradeTests()
         {
             Kit.Reset();
             Kit.Target();
+        }
+
+        public void Dispose()
+        {
+            wifi_udp.StopReceive();
         }
 
         /// <summary>Image byte i, so that a frame taken from the wrong place shows.</summary>
