@@ -61,7 +61,7 @@ namespace QUAROTEC
                 {
                     if (ms.Items.Count > 0)
                     {
-                        foreach (ToolStripMenuItem item in ms.Items)
+                        foreach (ToolStripItem item in ms.Items)
                         {
                             Loading(item, resources);
                         }
@@ -98,19 +98,20 @@ namespace QUAROTEC
         }
 
         /// <summary>
-        /// Walks DropDownItems recursively, so submenus at every level are re-localized.
+        /// Applies any strip item (a separator, text box or combo box too) and walks the
+        /// DropDownItems of menu items recursively, so submenus at every level are re-localized.
         /// </summary>
-        static void Loading(ToolStripMenuItem item, ComponentResourceManager resources)
+        static void Loading(ToolStripItem item, ComponentResourceManager resources)
         {
             if (item != null)
             {
                 resources.ApplyResources(item, item.Name);
 
-                ToolStripMenuItem tsmi = item;
+                ToolStripMenuItem tsmi = item as ToolStripMenuItem;
                 {
-                    if (tsmi.DropDownItems.Count > 0)
+                    if (tsmi != null && tsmi.DropDownItems.Count > 0)
                     {
-                        foreach (ToolStripMenuItem subItem in tsmi.DropDownItems)
+                        foreach (ToolStripItem subItem in tsmi.DropDownItems)
                         {
                             Loading(subItem, resources);
                         }

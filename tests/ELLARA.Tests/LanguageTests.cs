@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using QUAROTEC;
 using Xunit;
 
@@ -16,6 +17,9 @@ namespace ELLARA.Tests
         {
             using (MainForm fm = Kit.Window())
             {
+                // Separators on the menu bar and in a submenu, as a designer lays them out.
+                fm.menuStrip.Items.Add(new ToolStripSeparator { Name = "menu_separator" });
+                fm.menu_language.DropDownItems.Add(new ToolStripSeparator { Name = "menu_language_separator" });
                 fm.menu_chinese.PerformClick();
                 Assert.Equal("zh-CN", MultiLanguage.getCurrentLanguage());
                 Assert.Equal(new[] { "搜索设备", "监控", "项目", "通信状态：", "语言", "序号", "关闭限流" }, Texts(fm));
