@@ -90,17 +90,25 @@ namespace QUAROTEC
                         // colon.
                         hex_len1 = Convert.ToByte(hex_one.Substring(1, 2), 16);
                         Console.WriteLine(hex_one);
-                        // The record length picks the address width: 43 characters is a 4-digit
-                        // address with data from index 9, 44 a 5-digit address from index 10, 45 a
-                        // 6-digit one from index 11. Records of any other length add no data but
-                        // still advance now_lines.
-                        if (hex_len == 43)
+                        // A data record (type 00) whose length fits its byte count has a 4-digit
+                        // address with data from index 9; otherwise 44 characters is a 5-digit
+                        // address from index 10, 45 a 6-digit one from index 11. Other records add
+                        // no data but still advance now_lines.
+                        if (hex_len == 11 + hex_len1 * 2 && hex_one.Substring(7, 2) == "00")
                         {
-                            // Only the first record of a chunk sets the address; the rest are
-                            // assumed to follow it contiguously.
-                            if (i == 0)
+                            // The first data record of a chunk sets the address. A later one whose
+                            // 16-bit address does not follow the chunk's data (data running on past
+                            // 0xFFFF into the next 64 KiB segment does), or that would not fit in
+                            // hex_buf, ends the chunk and is read again as the first record of the
+                            // next one.
+                            if (hex_num == 8)
                             {
                                 now_flash_addr = Convert.ToUInt32(hex_one.Substring(3, 4), 16);
+                            }
+                            else if (Convert.ToUInt32(hex_one.Substring(3, 4), 16) != ((now_flash_addr + hex_num - 8) & 0xFFFF) || hex_num + hex_len1 > hex_buf.Length)
+                            {
+                                now_lines--;
+                                break;
                             }
                             for (j = 0; j < hex_len1; j++) 
                             {
@@ -110,9 +118,14 @@ namespace QUAROTEC
                         }
                         else if (hex_len == 44)
                         {
-                            if (i == 0)
+                            if (hex_num == 8)
                             {
                                 now_flash_addr = Convert.ToUInt32(hex_one.Substring(3, 5), 16);
+                            }
+                            else if (Convert.ToUInt32(hex_one.Substring(3, 5), 16) != now_flash_addr + hex_num - 8)
+                            {
+                                now_lines--;
+                                break;
                             }
                             for (j = 0; j < hex_len1; j++)
                             {
@@ -122,9 +135,14 @@ namespace QUAROTEC
                         }
                         else if (hex_len == 45)
                         {
-                            if (i == 0)
+                            if (hex_num == 8)
                             {
                                 now_flash_addr = Convert.ToUInt32(hex_one.Substring(3, 6), 16);
+                            }
+                            else if (Convert.ToUInt32(hex_one.Substring(3, 6), 16) != now_flash_addr + hex_num - 8)
+                            {
+                                now_lines--;
+                                break;
                             }
                             for (j = 0; j < hex_len1; j++)
                             {
@@ -157,11 +175,16 @@ namespace QUAROTEC
                         int hex_len = hex_one.Length;
                         hex_len1 = Convert.ToByte(hex_one.Substring(1, 2), 16);
                         Console.WriteLine(hex_one);
-                        if (hex_len == 43)
+                        if (hex_len == 11 + hex_len1 * 2 && hex_one.Substring(7, 2) == "00")
                         {
-                            if (i == 0)
+                            if (hex_num == 8)
                             {
                                 now_flash_addr = Convert.ToUInt32(hex_one.Substring(3, 4), 16);
+                            }
+                            else if (Convert.ToUInt32(hex_one.Substring(3, 4), 16) != ((now_flash_addr + hex_num - 8) & 0xFFFF) || hex_num + hex_len1 > hex_buf.Length)
+                            {
+                                now_lines--;
+                                break;
                             }
                             for (j = 0; j < hex_len1; j++)
                             {
@@ -171,9 +194,14 @@ namespace QUAROTEC
                         }
                         else if (hex_len == 44)
                         {
-                            if (i == 0)
+                            if (hex_num == 8)
                             {
                                 now_flash_addr = Convert.ToUInt32(hex_one.Substring(3, 5), 16);
+                            }
+                            else if (Convert.ToUInt32(hex_one.Substring(3, 5), 16) != now_flash_addr + hex_num - 8)
+                            {
+                                now_lines--;
+                                break;
                             }
                             for (j = 0; j < hex_len1; j++)
                             {
@@ -183,9 +211,14 @@ namespace QUAROTEC
                         }
                         else if (hex_len == 45)
                         {
-                            if (i == 0)
+                            if (hex_num == 8)
                             {
                                 now_flash_addr = Convert.ToUInt32(hex_one.Substring(3, 6), 16);
+                            }
+                            else if (Convert.ToUInt32(hex_one.Substring(3, 6), 16) != now_flash_addr + hex_num - 8)
+                            {
+                                now_lines--;
+                                break;
                             }
                             for (j = 0; j < hex_len1; j++)
                             {

@@ -27,15 +27,19 @@ namespace ELLARA.Tests
             return Enumerable.Range(start, count).Select(i => (byte)(i % 251)).ToArray();
         }
 
+        /// <summary>One Intel HEX record: byte count, address, type, data, checksum.</summary>
+        static string Record(int addr, int type, byte[] data)
+        {
+            byte[] rec = new[] { (byte)data.Length }.Concat(Kit.Be(addr, 2)).Concat(new[] { (byte)type }).Concat(data).ToArray();
+            return ":" + string.Concat(rec.Select(b => b.ToString("X2"))) + ((byte)-rec.Sum(b => (int)b)).ToString("X2");
+        }
+
         /// <summary>An Intel HEX file: an address record, 16-byte data records from 0x1000, the end record.</summary>
         static string[] Hex(int records)
         {
             var lines = new List<string> { ":020000040000FA" };
             for (int r = 0; r < records; r++)
-            {
-                byte[] rec = new byte[] { 16 }.Concat(Kit.Be(0x1000 + 16 * r, 2)).Concat(new byte[] { 0 }).Concat(Image(16 * r, 16)).ToArray();
-                lines.Add(":" + string.Concat(rec.Select(b => b.ToString("X2"))) + ((byte)-rec.Sum(b => (int)b)).ToString("X2"));
-            }
+                lines.Add(Record(0x1000 + 16 * r, 0, Image(16 * r, 16)));
             lines.Add(":00000001FF");
             return lines.ToArray();
         }
@@ -104,6 +108,45 @@ namespace ELLARA.Tests
                 Assert.Contains(Kit.Text("upgrade_completed"), fm.text_updata.Text);
                 Assert.Equal("100%", fm.lab_bfb.Text);
                 Assert.Equal(Image(0, 16 * 150), File.ReadAllBytes(board.ImagePath));
+            }
+        }
+
+        [Fact]
+        public void A_short_record_an_address_jump_and_a_frame_that_starts_with_another_record_land_where_the_file_puts_them()
+        {
+            var lines = new List<string> { ":020000040000FA" };
+            var flash = new SortedDictionary<int, byte>();
+            Action<int, int, int> data = (addr, size, records) =>
+            {
+                for (int a = addr; a < addr + size * records; a += size)
+                {
+                    lines.Add(Record(a, 0, Image(a, size)));
+                    for (int i = 0; i < size; i++)
+                        flash[a + i] = Image(a, size)[i];
+                }
+            };
+            // Frame 1: 60 records and an 8-byte one; frame 2 from the jump to 0x2000: 64 records;
+            // frame 3 begins with a start address record, then 10 records from 0x3000.
+            data(0x1000, 16, 60);
+            data(0x13C0, 8, 1);
+            data(0x2000, 16, 64);
+            lines.Add(Record(0, 5, Kit.Be(0x2000, 4)));
+            data(0x3000, 16, 10);
+            lines.Add(":00000001FF");
+
+            using (var board = new StubBoard(false))
+            using (MainForm fm = Kit.Window())
+            {
+                Kit.Connect(fm, false);
+                Upgrade.hex_lines = lines.ToArray();
+                fm.btn_updata.Enabled = true;
+                Kit.Answering(() => Kit.Press(fm.btn_updata), DialogResult.Yes);
+                Assert.True(Kit.Pump(() => fm.btn_updata.Enabled, 20));
+
+                Assert.Contains(Kit.Text("upgrade_completed"), fm.text_updata.Text);
+                byte none;
+                Assert.Equal(Enumerable.Range(0x1000, 0x30A0 - 0x1000).Select(a => flash.TryGetValue(a, out none) ? none : (byte)0xFF),
+                    File.ReadAllBytes(board.ImagePath));
             }
         }
 
