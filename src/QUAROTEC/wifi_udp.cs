@@ -310,16 +310,17 @@ namespace QUAROTEC
             }
             Console.WriteLine($"{i}[{Tx_Data}]");
 
-            UdpClient to_udp_client = new UdpClient();
-
-            IPEndPoint to_iep = new IPEndPoint(IPAddress.Parse(udp_client), Client_Port);
-            try
+            using (UdpClient to_udp_client = new UdpClient())
             {
-                // Send errors are swallowed; a lost request shows up only as a reply timeout.
-                to_udp_client.Send(txd_buf, i, to_iep);         
-            }
-            catch (Exception)
-            {
+                IPEndPoint to_iep = new IPEndPoint(IPAddress.Parse(udp_client), Client_Port);
+                try
+                {
+                    // Send errors are swallowed; a lost request shows up only as a reply timeout.
+                    to_udp_client.Send(txd_buf, i, to_iep);         
+                }
+                catch (Exception)
+                {
+                }
             }
         }
 

@@ -217,6 +217,22 @@ namespace ELLARA.Tests
         }
 
         [Fact]
+        public void Requests_leave_no_socket_open()
+        {
+            using (var board = new Board())
+            using (MainForm fm = Kit.Window())
+            {
+                Kit.Target();
+                int before = Directory.GetFileSystemEntries("/proc/self/fd").Length;
+                for (int n = 0; n < 50; n++)
+                    wifi_udp.Wifi_Send_BMS_Func(fm, wifi_udp.udp_read_bms);
+                Assert.True(Kit.Pump(() => board.Got.Count == 50));
+
+                Assert.InRange(Directory.GetFileSystemEntries("/proc/self/fd").Length, 0, before + 5);
+            }
+        }
+
+        [Fact]
         public void Without_an_answer_the_status_strip_shows_the_timeout()
         {
             using (MainForm fm = Kit.Window())
