@@ -139,6 +139,10 @@ namespace QUAROTEC
             {
                 BMS.ext_buf_len = rxbuf[start + 1];
             }
+            else
+            {
+                BMS.ext_buf_len = 0;
+            }
             start += 1;
             start += 1;
 
@@ -619,7 +623,7 @@ namespace QUAROTEC
 
             for (int i = 0; i < Deal_Data.BMS.ext_buf_len; i++)
             {
-                SaveDataString += Convert.ToString(Deal_Data.BMS.ext_buf[i], 16);
+                SaveDataString += Convert.ToString(Deal_Data.BMS.ext_buf[i], 16).PadLeft(2, '0');
             }
 
             SaveDataString += ",";
@@ -670,23 +674,25 @@ namespace QUAROTEC
             {
                 try
                 {
-                    System.IO.StreamWriter swObj = new System.IO.StreamWriter(path, true, Encoding.UTF8);
+                    using (System.IO.StreamWriter swObj = new System.IO.StreamWriter(path, true, Encoding.UTF8))
+                    {
+                        swObj.Write("project name,sn,hardware version,software version");
+                        swObj.Write("\r\n");
+                        swObj.Write(fm.tb_prj_name.Text + "," + fm.text_sn.Text + "," + fm.hardware_ver.Text + "," + fm.soft_ver.Text);
+                        swObj.Write("\r\n");
 
-                    swObj.Write("project name,sn,hardware version,software version");
-                    swObj.Write("\r\n");
-                    swObj.Write(fm.tb_prj_name.Text + "," + fm.text_sn.Text + "," + fm.hardware_ver.Text + "," + fm.soft_ver.Text);
-                    swObj.Write("\r\n");
+                        swObj.Write(SaveDataHeaderString);
+                        swObj.Write("\r\n");
+                        swObj.Write(SaveDataString);
+                        swObj.Write("\r\n");
 
-                    swObj.Write(SaveDataHeaderString);
-                    swObj.Write("\r\n");
-                    swObj.Write(SaveDataString);
-                    swObj.Write("\r\n");
-
-                    swObj.Flush();
-                    swObj.Close();
+                        swObj.Flush();
+                        swObj.Close();
+                    }
                 }
                 catch (Exception)
                 {
+                    fm.StripStatus2.Text = rmResource.GetString("failed_to_save_data_" + MultiLanguage.getCurrentLanguage());
                 }
 
             }
@@ -694,14 +700,17 @@ namespace QUAROTEC
             {
                 try
                 {
-                    System.IO.StreamWriter swObj = new System.IO.StreamWriter(path, true);
-                    swObj.Write(SaveDataString);
-                    swObj.Write("\r\n");
-                    swObj.Flush();
-                    swObj.Close();
+                    using (System.IO.StreamWriter swObj = new System.IO.StreamWriter(path, true))
+                    {
+                        swObj.Write(SaveDataString);
+                        swObj.Write("\r\n");
+                        swObj.Flush();
+                        swObj.Close();
+                    }
                 }
                 catch (Exception)
                 {
+                    fm.StripStatus2.Text = rmResource.GetString("failed_to_save_data_" + MultiLanguage.getCurrentLanguage());
                 }
             }
         }
