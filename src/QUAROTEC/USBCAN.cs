@@ -202,8 +202,8 @@ namespace QUAROTEC
                 m_devtype = m_arrdevtype[fm.comboBox_devtype.SelectedIndex];
                 m_devind = (uint)fm.comboBox_DevIndex.SelectedIndex;
                 m_canind = (uint)fm.comboBox_CANIndex.SelectedIndex;
-                // Any failure below returns early and leaves CAN_Open false, so the next click
-                // tries to open the adapter again.
+                // Any failure below closes what was opened, returns early and leaves CAN_Open
+                // false, so the next click tries to open the adapter again.
                 if (Device.VCI_OpenDevice(m_devtype, m_devind, 0) == 0)
                 {
                     MessageBox.Show(rmResource.GetString("Failed_to_open_the_device_" + MultiLanguage.getCurrentLanguage()),
@@ -227,6 +227,7 @@ namespace QUAROTEC
                                     rmResource.GetString("error_" + MultiLanguage.getCurrentLanguage()),
                                     MessageBoxButtons.OK,
                                     MessageBoxIcon.Exclamation);
+                    Device.VCI_CloseDevice(m_devtype, m_devind);
                     return;
                 }
                 if (Device.VCI_StartCAN(m_devtype, m_devind, m_canind) != 1)
@@ -235,6 +236,7 @@ namespace QUAROTEC
                                     rmResource.GetString("error_" + MultiLanguage.getCurrentLanguage()),
                                     MessageBoxButtons.OK,
                                     MessageBoxIcon.Exclamation);
+                    Device.VCI_CloseDevice(m_devtype, m_devind);
                     return;
                 }
 
