@@ -55,7 +55,7 @@ namespace ELLARA.Tests
 
         public static MainForm Window()
         {
-            MainForm fm = new MainForm();
+            MainForm fm = new Window();
             fm.Show();
             Application.DoEvents();
             return fm;
@@ -188,6 +188,27 @@ namespace ELLARA.Tests
             d.AddRange(new[] { (byte)0, (byte)extra });
             d.AddRange(Enumerable.Range(0, extra).Select(i => (byte)i));
             return d.ToArray();
+        }
+    }
+
+    /// <summary>
+    /// The window of a test. Its UDP receive thread is stopped and ended, and what it handed on is
+    /// handled (boxes answered), before the window goes: a datagram handed to a destroyed window
+    /// ends the runner.
+    /// </summary>
+    sealed class Window : MainForm
+    {
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                var receiver = (Thread)typeof(wifi_udp).GetField("thrRecv", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                wifi_udp.StopReceive();
+                if (receiver != null)
+                    receiver.Join(5000);
+                Kit.Answering(Application.DoEvents);
+            }
+            base.Dispose(disposing);
         }
     }
 

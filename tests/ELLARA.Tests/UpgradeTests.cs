@@ -8,17 +8,12 @@ using Xunit;
 
 namespace ELLARA.Tests
 {
-    public class UpgradeTests : IDisposable
+    public class UpgradeTests
     {
         public UpgradeTests()
         {
             Kit.Reset();
             Kit.Target();
-        }
-
-        public void Dispose()
-        {
-            wifi_udp.StopReceive();
         }
 
         /// <summary>Image byte i, so that a frame taken from the wrong place shows.</summary>

@@ -9,16 +9,11 @@ using Xunit;
 
 namespace ELLARA.Tests
 {
-    public class WifiTests : IDisposable
+    public class WifiTests
     {
         public WifiTests()
         {
             Kit.Reset();
-        }
-
-        public void Dispose()
-        {
-            wifi_udp.StopReceive();
         }
 
         /// <summary>The board answers status to search and read, system info to 0x17, a setting with its code, the gimbal not.</summary>
