@@ -51,9 +51,9 @@ namespace ELLARA.Tests
         }
 
         /// <summary>Clicks Upgrade with hex_lines loaded, as open_hex leaves it, and answers Yes.</summary>
-        static void Start(MainForm fm, int records)
+        static void Start(MainForm fm, string[] lines)
         {
-            Upgrade.hex_lines = Hex(records);
+            Upgrade.hex_lines = lines;
             fm.btn_updata.Enabled = true;
             Kit.Answering(() => Kit.Press(fm.btn_updata), DialogResult.Yes);
         }
@@ -61,7 +61,7 @@ namespace ELLARA.Tests
         /// <summary>Start with 3 records, then the board enters OTA mode and erases, and the first data frame goes out.</summary>
         static void StartWriting(MainForm fm)
         {
-            Start(fm, 3);
+            Start(fm, Hex(3));
             Reply(fm, 0x00, 0x61, 0, 0);
             wifi_udp.UDP_OTA_Task(fm);
             Reply(fm, 0x00, 0x62, 0, 0);
@@ -95,7 +95,7 @@ namespace ELLARA.Tests
             using (MainForm fm = Kit.Window())
             {
                 Kit.Connect(fm, false);
-                Start(fm, 150);
+                Start(fm, Hex(150));
                 Assert.Equal(Kit.Text("Restart_the_device_for_program_upgrade"), Kit.Boxes.Single());
                 Assert.False(fm.open_hex.Enabled || fm.btn_updata.Enabled);
                 Assert.True(Kit.Pump(() => fm.btn_updata.Enabled, 20));
@@ -133,9 +133,7 @@ namespace ELLARA.Tests
             using (MainForm fm = Kit.Window())
             {
                 Kit.Connect(fm, false);
-                Upgrade.hex_lines = lines.ToArray();
-                fm.btn_updata.Enabled = true;
-                Kit.Answering(() => Kit.Press(fm.btn_updata), DialogResult.Yes);
+                Start(fm, lines.ToArray());
                 Assert.True(Kit.Pump(() => fm.btn_updata.Enabled, 20));
 
                 Assert.Contains(Kit.Text("upgrade_completed"), fm.text_updata.Text);
@@ -176,7 +174,7 @@ namespace ELLARA.Tests
                 Assert.False(wifi_udp.udp_ota_start);
                 Assert.True(fm.open_hex.Enabled && fm.btn_updata.Enabled);
 
-                Start(fm, 3);
+                Start(fm, Hex(3));
                 for (int tick = 1; tick <= 30; tick++)
                     wifi_udp.UDP_OTA_Task(fm);
                 Assert.True(wifi_udp.udp_ota_start);
