@@ -638,7 +638,7 @@ namespace QUAROTEC
             {
                 case udp_search_equ:
                     pro_txd[pro_txd_num++] = 0x00;
-                    pro_txd[pro_txd_num++] = 0x03;
+                    pro_txd[pro_txd_num++] = (byte)udp_search_equ;
                     pro_txd[pro_txd_num++] = 0x00;
                     pro_txd[pro_txd_num++] = 0x10;
                     pro_txd[pro_txd_num++] = 0x00;
@@ -650,7 +650,7 @@ namespace QUAROTEC
                     break;
                 case udp_read_bms:
                     pro_txd[pro_txd_num++] = 0x00;
-                    pro_txd[pro_txd_num++] = 0x05;
+                    pro_txd[pro_txd_num++] = (byte)udp_read_bms;
                     pro_txd[pro_txd_num++] = 0x00;
                     pro_txd[pro_txd_num++] = 0x10;
                     pro_txd[pro_txd_num++] = 0x00;
@@ -674,7 +674,7 @@ namespace QUAROTEC
                     if (temp > 100 && temp < 5000)
                     {
                         pro_txd[pro_txd_num++] = 0x00;
-                        pro_txd[pro_txd_num++] = 0x10;
+                        pro_txd[pro_txd_num++] = (byte)udp_cal_voltage;
                         pro_txd[pro_txd_num++] = 0x00;
                         pro_txd[pro_txd_num++] = 0x02;
 
@@ -705,7 +705,7 @@ namespace QUAROTEC
                     if (temp1 > 100 && temp1 < 500000)
                     {
                         pro_txd[pro_txd_num++] = 0x00;
-                        pro_txd[pro_txd_num++] = 0x11;
+                        pro_txd[pro_txd_num++] = (byte)udp_cal_current;
 
                         pro_txd[pro_txd_num++] = 0x00;
                         pro_txd[pro_txd_num++] = 0x04;
@@ -727,7 +727,7 @@ namespace QUAROTEC
                     break;
                 case udp_read_sysinf:
                     pro_txd[pro_txd_num++] = 0x00;
-                    pro_txd[pro_txd_num++] = 0x17;
+                    pro_txd[pro_txd_num++] = (byte)udp_read_sysinf;
 
                     pro_txd[pro_txd_num++] = 0x00;
                     pro_txd[pro_txd_num++] = 0x00;
@@ -744,7 +744,7 @@ namespace QUAROTEC
                     if (fm.text_sn.Text.Length == 16)
                     {
                         pro_txd[pro_txd_num++] = 0x00;
-                        pro_txd[pro_txd_num++] = 0x13;
+                        pro_txd[pro_txd_num++] = (byte)udp_set_number;
 
                         pro_txd[pro_txd_num++] = 0x00;
                         pro_txd[pro_txd_num++] = 0x10;
@@ -774,7 +774,7 @@ namespace QUAROTEC
                     if (temp2 > 100 && temp2 < 500000)
                     {
                         pro_txd[pro_txd_num++] = 0x00;
-                        pro_txd[pro_txd_num++] = 0x14;
+                        pro_txd[pro_txd_num++] = (byte)udp_set_ratedcap;
 
                         pro_txd[pro_txd_num++] = 0x00;
                         pro_txd[pro_txd_num++] = 0x04;
@@ -804,7 +804,7 @@ namespace QUAROTEC
                     if (temp2 > 100 && temp2 < 500000)
                     {
                         pro_txd[pro_txd_num++] = 0x00;
-                        pro_txd[pro_txd_num++] = 0x1d;
+                        pro_txd[pro_txd_num++] = (byte)udp_set_remain_cap;
 
                         pro_txd[pro_txd_num++] = 0x00;
                         pro_txd[pro_txd_num++] = 0x04;
@@ -837,7 +837,7 @@ namespace QUAROTEC
                     else
                         temp = 0x00;
                     pro_txd[pro_txd_num++] = 0x00;
-                    pro_txd[pro_txd_num++] = 0x15;
+                    pro_txd[pro_txd_num++] = (byte)udp_set_xlmk;
 
                     pro_txd[pro_txd_num++] = 0x00;
                     pro_txd[pro_txd_num++] = 0x01;
@@ -859,7 +859,7 @@ namespace QUAROTEC
                     // index, so the item order in those lists must match the device's numbering.
                     temp1 = Convert.ToByte(fm.cbb_bms_addr.SelectedIndex);
                     pro_txd[pro_txd_num++] = 0x00;
-                    pro_txd[pro_txd_num++] = 0x18;
+                    pro_txd[pro_txd_num++] = (byte)udp_set_master;
 
                     pro_txd[pro_txd_num++] = 0x00;
                     pro_txd[pro_txd_num++] = 0x01;
@@ -879,7 +879,7 @@ namespace QUAROTEC
                     }
                     temp2 = Convert.ToByte(fm.cbb_inv_type.SelectedIndex);
                     pro_txd[pro_txd_num++] = 0x00;
-                    pro_txd[pro_txd_num++] = 0x16;
+                    pro_txd[pro_txd_num++] = (byte)udp_set_inv_type;
 
                     pro_txd[pro_txd_num++] = 0x00;
                     pro_txd[pro_txd_num++] = 0x01;
@@ -899,7 +899,7 @@ namespace QUAROTEC
                     }
                     temp2 = Convert.ToByte(fm.cbb_inv_485_type.SelectedIndex);
                     pro_txd[pro_txd_num++] = 0x00;
-                    pro_txd[pro_txd_num++] = 0x1e;
+                    pro_txd[pro_txd_num++] = (byte)udp_set_inv_485_type;
 
                     pro_txd[pro_txd_num++] = 0x00;
                     pro_txd[pro_txd_num++] = 0x01;
@@ -925,7 +925,7 @@ namespace QUAROTEC
                     ushort max_dsg_current = (ushort)(Convert.ToUInt32(fm.tb_single_max_dsg_current.Text) / 100);
 
                     pro_txd[pro_txd_num++] = 0x00;
-                    pro_txd[pro_txd_num++] = 0x1f;
+                    pro_txd[pro_txd_num++] = (byte)udp_set_inv_param;
 
                     pro_txd[pro_txd_num++] = 0x00;
                     pro_txd[pro_txd_num++] = 0x08;
@@ -952,7 +952,7 @@ namespace QUAROTEC
                     }
                     temp2 = Convert.ToByte(fm.cbb_display_type.SelectedIndex);
                     pro_txd[pro_txd_num++] = 0x00;
-                    pro_txd[pro_txd_num++] = 0x1c;
+                    pro_txd[pro_txd_num++] = (byte)udp_set_display_type;
 
                     pro_txd[pro_txd_num++] = 0x00;
                     pro_txd[pro_txd_num++] = 0x01;
@@ -968,7 +968,7 @@ namespace QUAROTEC
                 // reply timeout, because UDP_OTA_Task runs its own.
                 case udp_entry_ota:
                     pro_txd[pro_txd_num++] = 0x00;
-                    pro_txd[pro_txd_num++] = 0x60;
+                    pro_txd[pro_txd_num++] = (byte)udp_entry_ota;
 
                     pro_txd[pro_txd_num++] = 0x00;
                     pro_txd[pro_txd_num++] = 0x00;
@@ -980,7 +980,7 @@ namespace QUAROTEC
                     break;
                 case udp_erase_flash:
                     pro_txd[pro_txd_num++] = 0x00;
-                    pro_txd[pro_txd_num++] = 0x62;
+                    pro_txd[pro_txd_num++] = (byte)udp_erase_flash;
 
                     pro_txd[pro_txd_num++] = 0x00;
                     pro_txd[pro_txd_num++] = 0x00;
@@ -1001,7 +1001,7 @@ namespace QUAROTEC
                     teer_pwm = Convert.ToInt32(fm.teer_pwm.Text);
 
                     pro_txd[pro_txd_num++] = 0x00;
-                    pro_txd[pro_txd_num++] = 0xaa;
+                    pro_txd[pro_txd_num++] = (byte)udp_set_pwm;
 
                     pro_txd[pro_txd_num++] = 0x00;
                     pro_txd[pro_txd_num++] = 0x04;
