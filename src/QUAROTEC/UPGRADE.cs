@@ -61,7 +61,7 @@ namespace QUAROTEC
             {
                 hex_num = 0;
                 hex_buf[hex_num++] = 0x00;
-                hex_buf[hex_num++] = 0x65;
+                hex_buf[hex_num++] = (byte)wifi_udp.udp_ota_complete;
                 hex_buf[hex_num++] = 0x00;
                 hex_buf[hex_num++] = 0x00;
                 // The CRC is appended low byte first, so for a CRC of 0x1234 the frame ends 0x34,
@@ -153,7 +153,7 @@ namespace QUAROTEC
                         hex_one = "";
                     }
                     hex_buf[0] = 0x00;
-                    hex_buf[1] = 0x63;
+                    hex_buf[1] = (byte)wifi_udp.udp_flash_write;
                     hex_buf[2] = (byte)(now_flash_addr >> 24);
                     hex_buf[3] = (byte)(now_flash_addr >> 16);
                     hex_buf[4] = (byte)(now_flash_addr >> 8);
@@ -229,7 +229,7 @@ namespace QUAROTEC
                         hex_one = "";
                     }
                     hex_buf[0] = 0x00;
-                    hex_buf[1] = 0x63;
+                    hex_buf[1] = (byte)wifi_udp.udp_flash_write;
                     hex_buf[2] = (byte)(now_flash_addr >> 24);
                     hex_buf[3] = (byte)(now_flash_addr >> 16);
                     hex_buf[4] = (byte)(now_flash_addr >> 8);
@@ -264,7 +264,7 @@ namespace QUAROTEC
 
         /// <summary>
         /// Asks for confirmation, stops sampling if it is running, locks the hex and upgrade
-        /// buttons, and arms the UDP state machine in state 0x60 to request OTA mode.
+        /// buttons, and arms the UDP state machine in state udp_entry_ota to request OTA mode.
         /// </summary>
         public static void Start_Updata(MainForm fm)
         {
@@ -284,7 +284,7 @@ namespace QUAROTEC
                 // Starts at line 1, so the first line of the hex file is never sent as data.
                 Upgrade.now_lines = 1;
                 Upgrade.all_lines = Upgrade.hex_lines.Length;
-                 wifi_udp.udp_ota_state = 0x60;
+                wifi_udp.udp_ota_state = wifi_udp.udp_entry_ota;
                 wifi_udp.udp_ota_start = true;
                 wifi_udp.udp_client_timout = 0;
                 fm.text_updata.Clear();
@@ -306,7 +306,7 @@ namespace QUAROTEC
                 {
                     if (Reset_Count <= 20)
                     {
-                        wifi_udp.Wifi_Send_BMS_Func(fm,0x60);
+                        wifi_udp.Wifi_Send_BMS_Func(fm, wifi_udp.udp_entry_ota);
                         Reset_Count++;
                     }
                     else
@@ -344,7 +344,7 @@ namespace QUAROTEC
             if (wifi_udp.udp_ota_start)
             {
                 DateTime now = System.DateTime.Now;
-                wifi_udp.udp_ota_state = 0x61;
+                wifi_udp.udp_ota_state = wifi_udp.udp_ota_mode;
                 wifi_udp.udp_client_timout = 0;
                 fm.text_updata.AppendText(now.ToString() + rmResource.GetString("erase_program_space_" + MultiLanguage.getCurrentLanguage()) + "\r\n");
             }
@@ -354,7 +354,7 @@ namespace QUAROTEC
             if (wifi_udp.udp_ota_start)
             {
                 DateTime now = System.DateTime.Now;
-                wifi_udp.udp_ota_state = 0x62;
+                wifi_udp.udp_ota_state = wifi_udp.udp_erase_flash;
                 wifi_udp.udp_client_timout = 0;
                 fm.text_updata.AppendText(now.ToString() + rmResource.GetString("import_new_program_" + MultiLanguage.getCurrentLanguage()) + "\r\n");
             }
@@ -368,7 +368,7 @@ namespace QUAROTEC
             if ((wifi_udp.udp_ota_start) && (rx_flash_addr == now_flash_addr))
             {
                 Write_To_Flash(fm);
-                wifi_udp.udp_ota_state = 0x63;
+                wifi_udp.udp_ota_state = wifi_udp.udp_flash_write;
                 wifi_udp.udp_client_timout = 0;
             }
         }
@@ -393,7 +393,7 @@ namespace QUAROTEC
             if (wifi_udp.udp_ota_start)
             {
                 DateTime now = System.DateTime.Now;
-                wifi_udp.udp_ota_state = 0x65;
+                wifi_udp.udp_ota_state = wifi_udp.udp_ota_complete;
                 wifi_udp.udp_client_timout = 0;
                 fm.text_updata.AppendText(now.ToString() + rmResource.GetString("wait_for_the_verification_to_complete_" + MultiLanguage.getCurrentLanguage()) + "\r\n");
             }
