@@ -746,10 +746,10 @@ namespace QUAROTEC
                         break;
                     case 0x16:
                         break;
-                    case 0x34:
+                    case Upgrade.write_ok:
                         break;
 
-                    case 0x37:
+                    case Upgrade.erase_bms:
                         break;
 
                     case 0x93:
@@ -801,29 +801,29 @@ namespace QUAROTEC
                         MessageBox.Show(rmResource.GetString("Set_rated_capacity_" + MultiLanguage.getCurrentLanguage()) + rmResource.GetString("failed_" + MultiLanguage.getCurrentLanguage()));
                         break;
 
-                    case 0x31:
+                    case Upgrade.reseting:
                         //接受复位命令
                         Upgrade.Accept_Reset(tm);
                         break;
-                    case 0x32:
+                    case Upgrade.reset_ok:
                         //接受复位OK命令
                         Upgrade.Accept_ResetOK(tm);
                         break;
-                    case 0x33:
+                    case Upgrade.erase:
                         //擦除拷贝区flash
                         Upgrade.Erase_CopyFlash(tm);
                         break;
 
-                    case 0x35:
+                    case Upgrade.write_error:
                         //写flash失败
                         Upgrade.Write_Failure(tm);
                         break;
 
-                    case 0x36:
+                    case Upgrade.write_complete:
                         //拷贝到程序存储区完成
                         Upgrade.Copy_Complete(tm);
                         break;
-                    case 0x38:
+                    case Upgrade.start_newapp:
                         //升级完成
                         Upgrade.Upgrade_Complete(tm);
                         break;
