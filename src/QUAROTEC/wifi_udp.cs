@@ -276,20 +276,20 @@ namespace QUAROTEC
             // target_ip must be a dotted IPv4 string with four parts; otherwise byte.Parse throws
             // before anything is sent.
             string[] sArray = target_ip.Split('.');
-            txd_buf[i++] = (byte)(byte.Parse(sArray[0]));
-            txd_buf[i++] = (byte)(byte.Parse(sArray[1]));
-            txd_buf[i++] = (byte)(byte.Parse(sArray[2]));
-            txd_buf[i++] = (byte)(byte.Parse(sArray[3]));
+            txd_buf[i++] = byte.Parse(sArray[0]);
+            txd_buf[i++] = byte.Parse(sArray[1]);
+            txd_buf[i++] = byte.Parse(sArray[2]);
+            txd_buf[i++] = byte.Parse(sArray[3]);
 
             for (k = 0; k < target_sn.Length; k++)
             {
-                txd_buf[i++] =  (byte)Convert.ToChar(target_sn.Substring(k, 1));
+                txd_buf[i++] = (byte)target_sn[k];
             }
             // Serials shorter than 16 characters are padded with 'H' so the serial field is always
             // 16 bytes wide. A longer serial is not cut, which shifts the later fields.
             for (k = target_sn.Length; k < 16; k++)
             {
-                txd_buf[i++] = (byte)('H');
+                txd_buf[i++] = (byte)'H';
             }
 
             txd_buf[i++] = (byte)((tx_len >> 8) & 0xff);
@@ -306,7 +306,7 @@ namespace QUAROTEC
             string Tx_Data = "";
             for (k = 0; k < i; k++)
             {
-                Tx_Data = Tx_Data + Convert.ToByte(txd_buf[k]).ToString() + ",";
+                Tx_Data = Tx_Data + txd_buf[k].ToString() + ",";
             }
             Console.WriteLine($"{i}[{Tx_Data}]");
 
@@ -370,7 +370,7 @@ namespace QUAROTEC
                 {
                     huanchongqu1[i] = rx_buf[k++];
                 }
-                dev_name = Convert.ToString(Encoding.ASCII.GetString(huanchongqu1));   //转换成字符串，完成。
+                dev_name = Encoding.ASCII.GetString(huanchongqu1);   //转换成字符串，完成。
                 Console.WriteLine(dev_name);
 
                 iip = rx_buf[k++];
@@ -385,7 +385,7 @@ namespace QUAROTEC
                 {
                     huanchongqu2[i] = rx_buf[k++];
                 }
-                dev_sn = Convert.ToString(Encoding.ASCII.GetString(huanchongqu2));   //转换成字符串，完成。
+                dev_sn = Encoding.ASCII.GetString(huanchongqu2);   //转换成字符串，完成。
                 Console.WriteLine(dev_sn);
 
                 // While a search is running, every reply with a valid CRC is recorded, whatever
@@ -751,7 +751,7 @@ namespace QUAROTEC
 
                         for (j = 0; j < 16; j++)
                         {
-                            pro_txd[pro_txd_num++] = (byte)Convert.ToChar(volt.Substring((j * 1), 1));
+                            pro_txd[pro_txd_num++] = (byte)volt[j];
                         }
 
                         udp_client(target_ip, pro_txd_num, pro_txd);
@@ -1035,7 +1035,7 @@ namespace QUAROTEC
                     // Only the low byte of the entered value is sent; the second data byte is
                     // always 0.
                     pro_txd[pro_txd_num++] = (byte)(offset_val);
-                    pro_txd[pro_txd_num++] = (byte)(0);
+                    pro_txd[pro_txd_num++] = 0;
                     udp_client(target_ip, pro_txd_num, pro_txd);
                     break;
                 case udp_ledc_max_left:
@@ -1054,7 +1054,7 @@ namespace QUAROTEC
                     pro_txd[pro_txd_num++] = 0x02;
 
                     pro_txd[pro_txd_num++] = (byte)(left_val);
-                    pro_txd[pro_txd_num++] = (byte)(0);
+                    pro_txd[pro_txd_num++] = 0;
                     udp_client(target_ip, pro_txd_num, pro_txd);
                     break;
 
@@ -1074,7 +1074,7 @@ namespace QUAROTEC
                     pro_txd[pro_txd_num++] = 0x02;
 
                     pro_txd[pro_txd_num++] = (byte)(right_val);
-                    pro_txd[pro_txd_num++] = (byte)(0);
+                    pro_txd[pro_txd_num++] = 0;
                     udp_client(target_ip, pro_txd_num, pro_txd);
                     break;
                 default:
