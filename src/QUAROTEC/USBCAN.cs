@@ -122,7 +122,7 @@ namespace QUAROTEC
         /// <summary>
         /// Default adapter type until usbcan_start reads the combo box selection.
         /// </summary>
-        private static uint m_devtype = (uint)Device.VCI_USBCAN2;
+        private static uint m_devtype = Device.VCI_USBCAN2;
         public static uint can_count = 0;
         private const uint max_frame = 50;
         public static uint m_devind = 0;
@@ -162,13 +162,13 @@ namespace QUAROTEC
             // The adapter type list is kept in step with the combo box by storing each type at the
             // index Add returns.
             ind = fm.comboBox_devtype.Items.Add("VCI_USBCAN1(I+)");
-            m_arrdevtype[ind] = (uint)Device.VCI_USBCAN1;
+            m_arrdevtype[ind] = Device.VCI_USBCAN1;
             ind = fm.comboBox_devtype.Items.Add("VCI_USBCAN2(II+)");
-            m_arrdevtype[ind] = (uint)Device.VCI_USBCAN2;
+            m_arrdevtype[ind] = Device.VCI_USBCAN2;
             ind = fm.comboBox_devtype.Items.Add("VCI_USBCAN_E_U");
-            m_arrdevtype[ind] = (uint)Device.VCI_USBCAN_E_U;
+            m_arrdevtype[ind] = Device.VCI_USBCAN_E_U;
             ind = fm.comboBox_devtype.Items.Add("VCI_USBCAN_2E_U");
-            m_arrdevtype[ind] = (uint)Device.VCI_USBCAN_2E_U;
+            m_arrdevtype[ind] = Device.VCI_USBCAN_2E_U;
             fm.comboBox_devtype.SelectedIndex = 1;
             fm.comboBox_devtype.MaxDropDownItems = fm.comboBox_devtype.Items.Count;
             fm.btn_StartCAN.Enabled = true;
@@ -371,7 +371,7 @@ namespace QUAROTEC
                 {
                     temp_arr[temp_num] = rx_buf[temp_num];
                 }
-                CAN_BMS[0].name1 = System.Convert.ToString(System.Text.Encoding.ASCII.GetString(temp_arr));
+                CAN_BMS[0].name1 = System.Text.Encoding.ASCII.GetString(temp_arr);
             }
             else if ((rx_id & 0x70F) == 0x70E)
             {
@@ -381,7 +381,7 @@ namespace QUAROTEC
                 {
                     temp_arr[temp_num] = rx_buf[temp_num];
                 }
-                CAN_BMS[index].name1 = System.Convert.ToString(System.Text.Encoding.ASCII.GetString(temp_arr));
+                CAN_BMS[index].name1 = System.Text.Encoding.ASCII.GetString(temp_arr);
             }
             if (rx_id == 0x35F)                 // BMS厂家版本
             {
@@ -408,7 +408,7 @@ namespace QUAROTEC
                 {
                     temp_arr[temp_num] = rx_buf[temp_num];
                 }
-                CAN_BMS[0].name2 = System.Convert.ToString(System.Text.Encoding.ASCII.GetString(temp_arr));
+                CAN_BMS[0].name2 = System.Text.Encoding.ASCII.GetString(temp_arr);
 
             }
             else if ((rx_id & 0x70F) == 0x708)
@@ -419,7 +419,7 @@ namespace QUAROTEC
                 {
                     temp_arr[temp_num] = rx_buf[temp_num];
                 }
-                CAN_BMS[index].name2 = System.Convert.ToString(System.Text.Encoding.ASCII.GetString(temp_arr));
+                CAN_BMS[index].name2 = System.Text.Encoding.ASCII.GetString(temp_arr);
             }
             if (rx_id == 0x371)                 // BMS厂家名称
             {
@@ -427,7 +427,7 @@ namespace QUAROTEC
                 {
                     temp_arr[temp_num] = rx_buf[temp_num];
                 }
-                CAN_BMS[0].name2 += System.Convert.ToString(System.Text.Encoding.ASCII.GetString(temp_arr));
+                CAN_BMS[0].name2 += System.Text.Encoding.ASCII.GetString(temp_arr);
             }
             else  if ((rx_id & 0x70F) == 0x709)
             {
@@ -436,7 +436,7 @@ namespace QUAROTEC
                 {
                     temp_arr[temp_num] = rx_buf[temp_num];
                 }
-                CAN_BMS[index].name2 += System.Convert.ToString(System.Text.Encoding.ASCII.GetString(temp_arr));
+                CAN_BMS[index].name2 += System.Text.Encoding.ASCII.GetString(temp_arr);
             }
         }
 
@@ -474,8 +474,8 @@ namespace QUAROTEC
                     fm.dataGridView.Rows[16].Cells[k + 1].Value = Convert.ToString(CAN_BMS[k].warning3, 16);
                     fm.dataGridView.Rows[17].Cells[k + 1].Value = Convert.ToString(CAN_BMS[k].warning4, 16);
                     fm.dataGridView.Rows[18].Cells[k + 1].Value = CAN_BMS[k].name1;
-                    fm.dataGridView.Rows[19].Cells[k + 1].Value = Convert.ToString((int)(CAN_BMS[k].model), 16);
-                    fm.dataGridView.Rows[20].Cells[k + 1].Value = Convert.ToString((int)CAN_BMS[k].version, 16);
+                    fm.dataGridView.Rows[19].Cells[k + 1].Value = Convert.ToString(CAN_BMS[k].model, 16);
+                    fm.dataGridView.Rows[20].Cells[k + 1].Value = Convert.ToString(CAN_BMS[k].version, 16);
                     fm.dataGridView.Rows[21].Cells[k + 1].Value = CAN_BMS[k].name2;
                 }
             }
