@@ -136,7 +136,7 @@ namespace QUAROTEC
         /// byte to Timing1, e.g. 0x31C gives 0x03 and 0x1C. The order must match the items in
         /// comboBox_Baud.
         /// </summary>
-        public static uint[] can_baud = {20,28,0x11C,0x31C,0x41C,0x91C};
+        public static uint[] can_baud = {0x14,0x1C,0x11C,0x31C,0x41C,0x91C};
 
         /// <summary>
         /// Index 0 holds the pack answering on the 0x35x/0x37x IDs; indices 1..14 come from bits
