@@ -249,7 +249,7 @@ namespace QUAROTEC
             fm.txt_volt.Text = rmResource.GetString("cell_" + MultiLanguage.getCurrentLanguage()) + " 1: " + Deal_Data.BMS.Volt[0].ToString();
             fm.txt_current.Text = rmResource.GetString("Current_" + MultiLanguage.getCurrentLanguage()) + ": " + Deal_Data.BMS.Current.ToString();
 
-            fm.tb_can_status.Text = "0x" + Convert.ToString((long)Deal_Data.BMS.can_alerts, 16);
+            fm.tb_can_status.Text = "0x" + Convert.ToString(Deal_Data.BMS.can_alerts, 16);
             }
 
         //状态显示
@@ -430,13 +430,13 @@ namespace QUAROTEC
             {
                 bytearr[j] = rxbuf[cnt++];
             }
-            fm.pd_name.Text = Convert.ToString(System.Text.Encoding.ASCII.GetString(bytearr));
+            fm.pd_name.Text = System.Text.Encoding.ASCII.GetString(bytearr);
 
             for (i = 0; i < 16; i++)
             {	//sn 16 bytes
                 bytearry_sn[i] = rxbuf[cnt++];
             }
-            fm.text_sn.Text = Convert.ToString(System.Text.Encoding.ASCII.GetString(bytearry_sn));
+            fm.text_sn.Text = System.Text.Encoding.ASCII.GetString(bytearry_sn);
 
             byte value;
             if (cnt + 1 + 2 <= rxbuf.Length)
@@ -514,7 +514,7 @@ namespace QUAROTEC
                 {
                     bytearr_ts[i] = rxbuf[cnt + i];
                 }
-                fm.tb_prj_name.Text = Convert.ToString(System.Text.Encoding.ASCII.GetString(bytearr_ts));
+                fm.tb_prj_name.Text = System.Text.Encoding.ASCII.GetString(bytearr_ts);
             }
             cnt += 32;
 
@@ -608,7 +608,7 @@ namespace QUAROTEC
             SaveDataString += Deal_Data.BMS.MOS_Temp.ToString() + ",";
             SaveDataString += Deal_Data.BMS.ENV_Temp.ToString() + ",";
             SaveDataString += Deal_Data.BMS.Balance[0].ToString() + ",";
-            SaveDataString += "0x" + Convert.ToString((long)Deal_Data.BMS.can_alerts, 16) + ",";
+            SaveDataString += "0x" + Convert.ToString(Deal_Data.BMS.can_alerts, 16) + ",";
 
             for (int i = 0; i < Deal_Data.BMS.temp_num; i++)
             {
