@@ -391,9 +391,9 @@ namespace QUAROTEC
         {
             byte i, cnt;
             uint hex;
-            byte[] bytearr = new byte[17];
-            byte[] bytearry_sn = new byte[17];
-            byte[] bytearr_ts = new byte[32];
+            byte[] name_bytes = new byte[17];
+            byte[] sn_bytes = new byte[17];
+            byte[] prj_name_bytes = new byte[32];
 
             cnt = start;
 
@@ -418,8 +418,8 @@ namespace QUAROTEC
 
             for (i = 0; i < 17; i++)
             {
-                bytearr[i] = 0x00;
-                bytearry_sn[i] = 0x00;
+                name_bytes[i] = 0x00;
+                sn_bytes[i] = 0x00;
             }
 
             //package名称长度
@@ -428,15 +428,15 @@ namespace QUAROTEC
 
             for (byte j = 0; j < i; j++)
             {
-                bytearr[j] = rxbuf[cnt++];
+                name_bytes[j] = rxbuf[cnt++];
             }
-            fm.pd_name.Text = System.Text.Encoding.ASCII.GetString(bytearr);
+            fm.pd_name.Text = System.Text.Encoding.ASCII.GetString(name_bytes);
 
             for (i = 0; i < 16; i++)
             {	//sn 16 bytes
-                bytearry_sn[i] = rxbuf[cnt++];
+                sn_bytes[i] = rxbuf[cnt++];
             }
-            fm.text_sn.Text = System.Text.Encoding.ASCII.GetString(bytearry_sn);
+            fm.text_sn.Text = System.Text.Encoding.ASCII.GetString(sn_bytes);
 
             byte value;
             if (cnt + 1 + 2 <= rxbuf.Length)
@@ -512,9 +512,9 @@ namespace QUAROTEC
             {
                 for (i = 0; i < 32; i++)
                 {
-                    bytearr_ts[i] = rxbuf[cnt + i];
+                    prj_name_bytes[i] = rxbuf[cnt + i];
                 }
-                fm.tb_prj_name.Text = System.Text.Encoding.ASCII.GetString(bytearr_ts);
+                fm.tb_prj_name.Text = System.Text.Encoding.ASCII.GetString(prj_name_bytes);
             }
             cnt += 32;
 
@@ -529,29 +529,29 @@ namespace QUAROTEC
 
             if (cnt + 8 + 2 <= rxbuf.Length)
             {
-                UInt16 dchg_limit_cur;
+                UInt16 max_charge_current;
                 UInt16 max_charge_voltage;
                 UInt16 min_discharge_voltage;
-                UInt16 dchg_current;
+                UInt16 max_discharge_current;
 
-                dchg_limit_cur = rxbuf[cnt++];
-                dchg_limit_cur = (UInt16)((dchg_limit_cur << 8) | rxbuf[cnt++]);
+                max_charge_current = rxbuf[cnt++];
+                max_charge_current = (UInt16)((max_charge_current << 8) | rxbuf[cnt++]);
                 max_charge_voltage = rxbuf[cnt++];
                 max_charge_voltage = (UInt16)((max_charge_voltage << 8) | rxbuf[cnt++]);
                 min_discharge_voltage = rxbuf[cnt++];
                 min_discharge_voltage = (UInt16)((min_discharge_voltage << 8) | rxbuf[cnt++]);
-                dchg_current = rxbuf[cnt++];
-                dchg_current = (UInt16)((dchg_current << 8) | rxbuf[cnt++]);
+                max_discharge_current = rxbuf[cnt++];
+                max_discharge_current = (UInt16)((max_discharge_current << 8) | rxbuf[cnt++]);
 
                 fm.lbl_single_max_chg_volt.Text = rmResource.GetString("single_max_chg_volt_" + MultiLanguage.getCurrentLanguage()) + Convert.ToString(max_charge_voltage * 100) + " mV";
                 fm.lbl_single_min_dsg_volt.Text = rmResource.GetString("single_min_dsg_volt_" + MultiLanguage.getCurrentLanguage()) + Convert.ToString(min_discharge_voltage * 100) + " mV";
-                fm.lbl_single_max_chg_current.Text = rmResource.GetString("single_max_chg_current_" + MultiLanguage.getCurrentLanguage()) + Convert.ToString(dchg_limit_cur * 100) + " mA";
-                fm.lbl_single_max_dsg_current.Text = rmResource.GetString("single_max_dsg_current_" + MultiLanguage.getCurrentLanguage()) + Convert.ToString(dchg_current * 100) + " mA";
+                fm.lbl_single_max_chg_current.Text = rmResource.GetString("single_max_chg_current_" + MultiLanguage.getCurrentLanguage()) + Convert.ToString(max_charge_current * 100) + " mA";
+                fm.lbl_single_max_dsg_current.Text = rmResource.GetString("single_max_dsg_current_" + MultiLanguage.getCurrentLanguage()) + Convert.ToString(max_discharge_current * 100) + " mA";
 
                 fm.tb_single_max_chg_volt.Text = Convert.ToString(max_charge_voltage * 100);
                 fm.tb_single_min_dsg_volt.Text = Convert.ToString(min_discharge_voltage * 100);
-                fm.tb_single_max_chg_current.Text = Convert.ToString(dchg_limit_cur * 100);
-                fm.tb_single_max_dsg_current.Text = Convert.ToString(dchg_current * 100);
+                fm.tb_single_max_chg_current.Text = Convert.ToString(max_charge_current * 100);
+                fm.tb_single_max_dsg_current.Text = Convert.ToString(max_discharge_current * 100);
             }
         }
 
