@@ -254,7 +254,7 @@ namespace QUAROTEC
         /// (at most 16), name, 4 IP bytes, a 16-byte serial, a 2-byte big-endian payload length,
         /// the payload, then CRC16 low byte first.
         /// </summary>
-        public static void udp_client(string udp_client, UInt32 tx_len, byte[] tx_buf)
+        public static void udp_client(string dest_ip, UInt32 tx_len, byte[] tx_buf)
         {
             // 1451 bytes fit the largest header (1+16+4+16+2), a payload of up to 1410 bytes and
             // the 2 CRC bytes.
@@ -312,7 +312,7 @@ namespace QUAROTEC
 
             using (UdpClient to_udp_client = new UdpClient())
             {
-                IPEndPoint to_iep = new IPEndPoint(IPAddress.Parse(udp_client), Client_Port);
+                IPEndPoint to_iep = new IPEndPoint(IPAddress.Parse(dest_ip), Client_Port);
                 try
                 {
                     // Send errors are swallowed; a lost request shows up only as a reply timeout.
@@ -342,7 +342,7 @@ namespace QUAROTEC
                 int j;
                 string dev_name, dev_ip,dev_sn;
                 UInt32 iip;
-                byte[] txd_buf = new byte[1451];
+                byte[] data_buf = new byte[1451];
 
                 int k = 0;
                 int data_end = rx_len - 2;
@@ -365,12 +365,12 @@ namespace QUAROTEC
                 {
                     return;
                 }
-                byte[] huanchongqu1 = new byte[j];
+                byte[] name_bytes = new byte[j];
                 for (int i = 0; i < j; i++)
                 {
-                    huanchongqu1[i] = rx_buf[k++];
+                    name_bytes[i] = rx_buf[k++];
                 }
-                dev_name = Encoding.ASCII.GetString(huanchongqu1);   //转换成字符串，完成。
+                dev_name = Encoding.ASCII.GetString(name_bytes);   //转换成字符串，完成。
                 Console.WriteLine(dev_name);
 
                 iip = rx_buf[k++];
@@ -380,12 +380,12 @@ namespace QUAROTEC
                 dev_ip = ((iip >> 24) & 0xff).ToString()+"."+ ((iip >> 16) & 0xff).ToString() + "." + ((iip >> 8) & 0xff).ToString() + "." + ((iip >> 0) & 0xff).ToString();
                 Console.WriteLine(dev_ip);
 
-                byte[] huanchongqu2 = new byte[16];
+                byte[] sn_bytes = new byte[16];
                 for (int i = 0; i < 16; i++)
                 {
-                    huanchongqu2[i] = rx_buf[k++];
+                    sn_bytes[i] = rx_buf[k++];
                 }
-                dev_sn = Encoding.ASCII.GetString(huanchongqu2);   //转换成字符串，完成。
+                dev_sn = Encoding.ASCII.GetString(sn_bytes);   //转换成字符串，完成。
                 Console.WriteLine(dev_sn);
 
                 // While a search is running, every reply with a valid CRC is recorded, whatever
@@ -449,9 +449,9 @@ namespace QUAROTEC
                     {
                         for (int i = 0; i < rx_data_len; i++)
                         {
-                            txd_buf[i] = rx_buf[k++];
+                            data_buf[i] = rx_buf[k++];
                         }
-                        Wifi_Data_Process(fm,rx_data_len, txd_buf);
+                        Wifi_Data_Process(fm,rx_data_len, data_buf);
                     }
                 }
             }
@@ -472,8 +472,8 @@ namespace QUAROTEC
         {
             ushort instruct = rx_buf[0];
             instruct = (ushort)((instruct << 8) | rx_buf[1]);
-            string conuts = Encoding.ASCII.GetString(rx_buf, 0, rx_len);
-            Console.WriteLine($"{rx_len}[{conuts}]");
+            string Rx_Data = Encoding.ASCII.GetString(rx_buf, 0, rx_len);
+            Console.WriteLine($"{rx_len}[{Rx_Data}]");
 
             // Any decoded reply clears the pending timeout, even one whose code matches no case.
             MainForm.timout_state = false;
@@ -598,14 +598,14 @@ namespace QUAROTEC
                     Upgrade.Erase_CopyFlash(fm);
                     break;
                 case udp_flash_write://烧W数据
-                    uint write_num;
-                    // Write acknowledgement carries a 32-bit big-endian count in bytes 2 to 5,
-                    // which is passed on to Upgrade.Write_Success.
-                    write_num = rx_buf[2];
-                    write_num = ((write_num << 8) | rx_buf[3]);
-                    write_num = ((write_num << 8) | rx_buf[4]);
-                    write_num = ((write_num << 8) | rx_buf[5]);
-                    Upgrade.Write_Success(fm,write_num);
+                    uint flash_addr;
+                    // Write acknowledgement carries the written frame's flash address, 32-bit
+                    // big-endian in bytes 2 to 5, which is passed on to Upgrade.Write_Success.
+                    flash_addr = rx_buf[2];
+                    flash_addr = ((flash_addr << 8) | rx_buf[3]);
+                    flash_addr = ((flash_addr << 8) | rx_buf[4]);
+                    flash_addr = ((flash_addr << 8) | rx_buf[5]);
+                    Upgrade.Write_Success(fm,flash_addr);
                     break;
                 case udp_ota_error://烧写出现错误.
                     Upgrade.Write_Failure(fm);
@@ -629,7 +629,7 @@ namespace QUAROTEC
         {
             byte j;
             int temp,temp1,temp2;
-            string volt;
+            string sn;
 
             byte[] pro_txd = new byte[64];
             byte pro_txd_num = 0;
@@ -739,7 +739,7 @@ namespace QUAROTEC
                     break;
 
                 case udp_set_number:
-                    volt = fm.text_sn.Text;
+                    sn = fm.text_sn.Text;
                     // Serial must be exactly 16 characters; each character is sent as one byte.
                     if (fm.text_sn.Text.Length == 16)
                     {
@@ -751,7 +751,7 @@ namespace QUAROTEC
 
                         for (j = 0; j < 16; j++)
                         {
-                            pro_txd[pro_txd_num++] = (byte)volt[j];
+                            pro_txd[pro_txd_num++] = (byte)sn[j];
                         }
 
                         udp_client(target_ip, pro_txd_num, pro_txd);
