@@ -2,11 +2,9 @@ using System;
 using System.Text;
 using System.Windows.Forms;
 using System.Threading;
-using System.Net.Configuration;
 using ELLARA.Properties;
 using System.Resources;
 using System.Reflection;
-using System.Net.NetworkInformation;
 
 namespace QUAROTEC
 {
@@ -50,9 +48,8 @@ namespace QUAROTEC
         public static void Write_To_Flash(MainForm fm)
         {
             string hex_one;
-            int hex_len1=0;
+            int data_len=0;
             int i,j;
-            byte byte_temp=0;
             Thread.Sleep(5);
             // On the last line (the end-of-file record, since now_lines starts at 1 and the chunk
             // loop stops one short of the end) a six-byte end frame is sent instead of data: two
@@ -66,9 +63,9 @@ namespace QUAROTEC
                 hex_buf[hex_num++] = 0x00;
                 // The CRC is appended low byte first, so for a CRC of 0x1234 the frame ends 0x34,
                 // 0x12.
-                ushort temp = usbuart.cal_crc16(hex_buf, (byte)hex_num);
-                hex_buf[hex_num++] = (byte)(temp);
-                hex_buf[hex_num++] = (byte)(temp >> 8);
+                ushort crc = usbuart.cal_crc16(hex_buf, (int)hex_num);
+                hex_buf[hex_num++] = (byte)crc;
+                hex_buf[hex_num++] = (byte)(crc >> 8);
                 wifi_udp.udp_client(wifi_udp.target_ip, hex_num, hex_buf); 
                 Console.WriteLine("ota_end");
             }
@@ -88,13 +85,13 @@ namespace QUAROTEC
                         int hex_len = hex_one.Length;
                         // The record's byte count sits in the two hex digits after the leading
                         // colon.
-                        hex_len1 = Convert.ToByte(hex_one.Substring(1, 2), 16);
+                        data_len = Convert.ToByte(hex_one.Substring(1, 2), 16);
                         Console.WriteLine(hex_one);
                         // A data record (type 00) whose length fits its byte count has a 4-digit
                         // address with data from index 9; otherwise 44 characters is a 5-digit
                         // address from index 10, 45 a 6-digit one from index 11. Other records add
                         // no data but still advance now_lines.
-                        if (hex_len == 11 + hex_len1 * 2 && hex_one.Substring(7, 2) == "00")
+                        if (hex_len == 11 + data_len * 2 && hex_one.Substring(7, 2) == "00")
                         {
                             // The first data record of a chunk sets the address. A later one whose
                             // 16-bit address does not follow the chunk's data (data running on past
@@ -105,15 +102,14 @@ namespace QUAROTEC
                             {
                                 now_flash_addr = Convert.ToUInt32(hex_one.Substring(3, 4), 16);
                             }
-                            else if (Convert.ToUInt32(hex_one.Substring(3, 4), 16) != ((now_flash_addr + hex_num - 8) & 0xFFFF) || hex_num + hex_len1 > hex_buf.Length)
+                            else if (Convert.ToUInt32(hex_one.Substring(3, 4), 16) != ((now_flash_addr + hex_num - 8) & 0xFFFF) || hex_num + data_len > hex_buf.Length)
                             {
                                 now_lines--;
                                 break;
                             }
-                            for (j = 0; j < hex_len1; j++) 
+                            for (j = 0; j < data_len; j++) 
                             {
-                                byte_temp = Convert.ToByte(hex_one.Substring((j * 2 + 9),2), 16);
-                                hex_buf[hex_num++] = byte_temp;
+                                hex_buf[hex_num++] = Convert.ToByte(hex_one.Substring(j * 2 + 9, 2), 16);
                             }
                         }
                         else if (hex_len == 44)
@@ -127,10 +123,9 @@ namespace QUAROTEC
                                 now_lines--;
                                 break;
                             }
-                            for (j = 0; j < hex_len1; j++)
+                            for (j = 0; j < data_len; j++)
                             {
-                                byte_temp = Convert.ToByte(hex_one.Substring((j * 2 + 10), 2), 16);
-                                hex_buf[hex_num++] = byte_temp;
+                                hex_buf[hex_num++] = Convert.ToByte(hex_one.Substring(j * 2 + 10, 2), 16);
                             }
                         }
                         else if (hex_len == 45)
@@ -144,13 +139,11 @@ namespace QUAROTEC
                                 now_lines--;
                                 break;
                             }
-                            for (j = 0; j < hex_len1; j++)
+                            for (j = 0; j < data_len; j++)
                             {
-                                byte_temp = Convert.ToByte(hex_one.Substring((j * 2 + 11), 2), 16);
-                                hex_buf[hex_num++] = byte_temp;
+                                hex_buf[hex_num++] = Convert.ToByte(hex_one.Substring(j * 2 + 11, 2), 16);
                             }
                         }
-                        hex_one = "";
                     }
                     hex_buf[0] = 0x00;
                     hex_buf[1] = (byte)wifi_udp.udp_flash_write;
@@ -167,29 +160,28 @@ namespace QUAROTEC
                 {
                     // Fewer than 65 lines remain: send all but the last, which is left for the end
                     // frame on the next call.
-                    int hex_len2 = all_lines - now_lines;
-                    for (i=0; i < (hex_len2 - 1); i++)
+                    int left_lines = all_lines - now_lines;
+                    for (i=0; i < (left_lines - 1); i++)
                     {
                         hex_one = hex_lines[now_lines];
                         now_lines++;
                         int hex_len = hex_one.Length;
-                        hex_len1 = Convert.ToByte(hex_one.Substring(1, 2), 16);
+                        data_len = Convert.ToByte(hex_one.Substring(1, 2), 16);
                         Console.WriteLine(hex_one);
-                        if (hex_len == 11 + hex_len1 * 2 && hex_one.Substring(7, 2) == "00")
+                        if (hex_len == 11 + data_len * 2 && hex_one.Substring(7, 2) == "00")
                         {
                             if (hex_num == 8)
                             {
                                 now_flash_addr = Convert.ToUInt32(hex_one.Substring(3, 4), 16);
                             }
-                            else if (Convert.ToUInt32(hex_one.Substring(3, 4), 16) != ((now_flash_addr + hex_num - 8) & 0xFFFF) || hex_num + hex_len1 > hex_buf.Length)
+                            else if (Convert.ToUInt32(hex_one.Substring(3, 4), 16) != ((now_flash_addr + hex_num - 8) & 0xFFFF) || hex_num + data_len > hex_buf.Length)
                             {
                                 now_lines--;
                                 break;
                             }
-                            for (j = 0; j < hex_len1; j++)
+                            for (j = 0; j < data_len; j++)
                             {
-                                byte_temp = Convert.ToByte(hex_one.Substring((j * 2 + 9), 2), 16);
-                                hex_buf[hex_num++] = byte_temp;
+                                hex_buf[hex_num++] = Convert.ToByte(hex_one.Substring(j * 2 + 9, 2), 16);
                             }
                         }
                         else if (hex_len == 44)
@@ -203,10 +195,9 @@ namespace QUAROTEC
                                 now_lines--;
                                 break;
                             }
-                            for (j = 0; j < hex_len1; j++)
+                            for (j = 0; j < data_len; j++)
                             {
-                                byte_temp = Convert.ToByte(hex_one.Substring((j * 2 + 10), 2), 16);
-                                hex_buf[hex_num++] = byte_temp;
+                                hex_buf[hex_num++] = Convert.ToByte(hex_one.Substring(j * 2 + 10, 2), 16);
                             }
                         }
                         else if (hex_len == 45)
@@ -220,13 +211,11 @@ namespace QUAROTEC
                                 now_lines--;
                                 break;
                             }
-                            for (j = 0; j < hex_len1; j++)
+                            for (j = 0; j < data_len; j++)
                             {
-                                byte_temp = Convert.ToByte(hex_one.Substring((j * 2 + 11), 2), 16);
-                                hex_buf[hex_num++] = byte_temp;
+                                hex_buf[hex_num++] = Convert.ToByte(hex_one.Substring(j * 2 + 11, 2), 16);
                             }
                         }
-                        hex_one = "";
                     }
                     hex_buf[0] = 0x00;
                     hex_buf[1] = (byte)wifi_udp.udp_flash_write;
@@ -238,12 +227,12 @@ namespace QUAROTEC
                     hex_buf[7] = (byte)((hex_num - 8) >> 0);
                 }
                 // Debug dump of the whole frame as comma-separated decimal bytes.
-                string showIP = "";
+                string Tx_Data = "";
                 for (i = 0; i < hex_num; i++)
                 {
-                    showIP = showIP + Convert.ToByte(hex_buf[i]).ToString() + ",";
+                    Tx_Data = Tx_Data + hex_buf[i].ToString() + ",";
                 }
-                Console.WriteLine(string.Format("{0}[{1}]", hex_num, showIP));
+                Console.WriteLine(string.Format("{0}[{1}]", hex_num, Tx_Data));
                 wifi_udp.udp_client(wifi_udp.target_ip, hex_num, hex_buf);
             }
             // Progress counts the line about to be sent, e.g. now_lines 50 of 200 gives 25%; the
