@@ -242,9 +242,9 @@ namespace QUAROTEC
                 fm.lab_STATE.Text = rmResource.GetString("charging_" + MultiLanguage.getCurrentLanguage());
 
             if ((Deal_Data.BMS.Status & 0x8000) == 0x8000)
-                fm.lab_addr.Text = rmResource.GetString("limiter_" + MultiLanguage.getCurrentLanguage()) + rmResource.GetString("on_" + MultiLanguage.getCurrentLanguage());
+                fm.lab_limiter.Text = rmResource.GetString("limiter_" + MultiLanguage.getCurrentLanguage()) + rmResource.GetString("on_" + MultiLanguage.getCurrentLanguage());
             else 
-                fm.lab_addr.Text = rmResource.GetString("limiter_" + MultiLanguage.getCurrentLanguage()) + rmResource.GetString("off_" + MultiLanguage.getCurrentLanguage());
+                fm.lab_limiter.Text = rmResource.GetString("limiter_" + MultiLanguage.getCurrentLanguage()) + rmResource.GetString("off_" + MultiLanguage.getCurrentLanguage());
 
             fm.txt_volt.Text = rmResource.GetString("cell_" + MultiLanguage.getCurrentLanguage()) + " 1: " + Deal_Data.BMS.Volt[0].ToString();
             fm.txt_current.Text = rmResource.GetString("Current_" + MultiLanguage.getCurrentLanguage()) + ": " + Deal_Data.BMS.Current.ToString();

@@ -109,7 +109,7 @@ namespace QUAROTEC
             this.lab_DMOS = new Label();
             this.lab_CMOS = new Label();
             this.lab_STATE = new Label();
-            this.lab_addr = new Label();
+            this.lab_limiter = new Label();
             this.grp_alarm = new GroupBox();
             this.UVA = new Label();
             this.OVA = new Label();
@@ -547,7 +547,7 @@ namespace QUAROTEC
             this.grp_values.Controls.Add(this.lab_DMOS);
             this.grp_values.Controls.Add(this.lab_CMOS);
             this.grp_values.Controls.Add(this.lab_STATE);
-            this.grp_values.Controls.Add(this.lab_addr);
+            this.grp_values.Controls.Add(this.lab_limiter);
             this.grp_values.Location = new Point(960, 6);
             this.grp_values.Size = new Size(264, 668);
             this.grp_values.Name = "grp_values";
@@ -732,9 +732,9 @@ namespace QUAROTEC
             this.lab_STATE.Location = new Point(10, 609);
             this.lab_STATE.Size = new Size(244, 20);
             this.lab_STATE.Name = "lab_STATE";
-            this.lab_addr.Location = new Point(10, 635);
-            this.lab_addr.Size = new Size(244, 20);
-            this.lab_addr.Name = "lab_addr";
+            this.lab_limiter.Location = new Point(10, 635);
+            this.lab_limiter.Size = new Size(244, 20);
+            this.lab_limiter.Name = "lab_limiter";
             this.grp_alarm.Controls.Add(this.UVA);
             this.grp_alarm.Controls.Add(this.OVA);
             this.grp_alarm.Controls.Add(this.PAUV);
@@ -1602,7 +1602,7 @@ namespace QUAROTEC
         public Label lab_DMOS;
         public Label lab_CMOS;
         public Label lab_STATE;
-        public Label lab_addr;
+        public Label lab_limiter;
         public GroupBox grp_alarm;
         public Label UVA;
         public Label OVA;
