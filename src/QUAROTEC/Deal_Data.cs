@@ -60,16 +60,16 @@ namespace QUAROTEC
 
 
         #region Deal Data
-        public static UInt16 HexToWord(byte[] buf, byte data_count)
+        public static UInt16 HexToWord(byte[] buf, byte start)
         {
 
-            return ((UInt16)((((buf[data_count++]) << 8) | buf[data_count++]) & (0xffff)));
+            return ((UInt16)((((buf[start++]) << 8) | buf[start++]) & (0xffff)));
 
         }
-        public static UInt32 HexToLong(byte[] buf, byte data_count)
+        public static UInt32 HexToLong(byte[] buf, byte start)
         {
 
-            return ((UInt32)((((((((buf[data_count++]) << 8) | buf[data_count++]) << 8) | buf[data_count++]) << 8) | buf[data_count++])));
+            return ((UInt32)((((((((buf[start++]) << 8) | buf[start++]) << 8) | buf[start++]) << 8) | buf[start++])));
 
         }
         #endregion
